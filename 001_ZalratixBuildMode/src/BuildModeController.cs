@@ -321,7 +321,7 @@ namespace Zalratix.BuildMode
             IsBuilding = building;
             // The shared mode is set before the camera and cursor change and before listeners are
             // told, so they all read the new mode.
-            PlayerModeState.Set(building ? PlayerMode.Builder : PlayerMode.Fighter);
+            PlayerModeState.Set(building ? PlayerMode.Build : PlayerMode.FirstPerson);
 
             if (_designerCamera != null)
             {

@@ -571,7 +571,7 @@ namespace Zalratix.BuildMode
             // Placed pieces always start with setting 0.
             LastResult = _plan.Place(definition.Id, cell, _quarterTurns, 0);
 
-            if (LastResult != PlacementResult.Changed)
+            if (LastResult != PlacementResult.Placed)
             {
                 BuildHud.ShowMessage(Explain(LastResult, definition));
                 return;
@@ -757,7 +757,7 @@ namespace Zalratix.BuildMode
             LinkResult added = _plan.AddLink(_wireSourceId, 0,
                                              targetId, port);
 
-            BuildHud.ShowMessage(added == LinkResult.Accepted
+            BuildHud.ShowMessage(added == LinkResult.Linked
                 ? "Wired " + WireSourceName + " into " + target.DisplayName + "'s '" +
                   target.InputPortName(port) + "'."
                 : ExplainLink(added));
@@ -908,7 +908,7 @@ namespace Zalratix.BuildMode
                 LastResult = _plan.MoveTo(index, held.Cell,
                                           PlacementGrid.NormaliseTurns(held.QuarterTurns + 1));
 
-                if (LastResult != PlacementResult.Changed)
+                if (LastResult != PlacementResult.Placed)
                 {
                     BuildHud.ShowMessage("No room to turn that here.");
                 }
@@ -932,7 +932,7 @@ namespace Zalratix.BuildMode
 
                 LastResult = _plan.MoveTo(index, wanted, held.QuarterTurns);
 
-                if (LastResult != PlacementResult.Changed)
+                if (LastResult != PlacementResult.Placed)
                 {
                     BuildHud.ShowMessage(Explain(LastResult,
                         _registry.Find(held.ComponentId)));
@@ -1225,7 +1225,7 @@ namespace Zalratix.BuildMode
             // The tint shows the same placement check that Place will run, and LastResult exposes
             // it.
             LastResult = _plan.CanPlace(definition.Id, cell, _quarterTurns);
-            Tint(_ghost, LastResult == PlacementResult.Changed ? _validColour : _blockedColour);
+            Tint(_ghost, LastResult == PlacementResult.Placed ? _validColour : _blockedColour);
             SetGhostVisible(true);
         }
 

@@ -45,6 +45,19 @@ namespace Zalratix.BuildMode
                 ( cell.z + 0.5f ) * _cellSize );
         }
 
+        /// <summary>True when the cell lies in the plot.</summary>
+        public bool Contains( Vector3Int cell )
+        {
+            return cell.x >= 0 && cell.y >= 0 && cell.z >= 0
+                && cell.x < _sizeInCells.x && cell.y < _sizeInCells.y && cell.z < _sizeInCells.z;
+        }
+
+        /// <summary>The nearest cell inside the plot.</summary>
+        public Vector3Int Clamp( Vector3Int cell )
+        {
+            return Vector3Int.Min( Vector3Int.Max( cell, Vector3Int.zero ), _sizeInCells - Vector3Int.one );
+        }
+
         /// <summary>True when every cell a footprint would occupy lies in the plot.</summary>
         public bool ContainsFootprint( Vector3Int origin, Vector3Int footprint )
         {

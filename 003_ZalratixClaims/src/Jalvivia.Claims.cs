@@ -124,6 +124,23 @@ using System.Collections.Generic; using UnityEngine;
 
 
 
+		/// <summary>Why a claim centred here could not be placed, or None: the owner must be known, the
+		/// volume must lie inside the world and must not overlap another claim.</summary>
+		public ClaimRefusal CanPlace(string ownerId, Vector3Int centreVoxel)
+		{
+			if (string.IsNullOrEmpty(ownerId)) return ClaimRefusal.NoOwner;
+
+			BoundsInt volume = Claim.VolumeAround(centreVoxel, _claimSize);
+			if (volume.xMin < 0 || volume.zMin < 0 || volume.xMax > _worldSize.x || volume.zMax > _worldSize.z
+				|| centreVoxel.y < 0 || centreVoxel.y >= _worldSize.y) return ClaimRefusal.OutsideWorld;
+
+			for (int i = 0; i < _claims.Count; i++)
+				if (_claims[i].Overlaps(volume)) return ClaimRefusal.OverlapsAnotherClaim;
+			return ClaimRefusal.None;
+		}
+
+
+
 		/// <summary>
 		/// Restore skips the placement checks, so ids and positions are taken as saved; duplicates
 		/// are added as they come.

@@ -2,26 +2,6 @@ using UnityEngine;
 
 namespace Zalratix.Items
 {
-    /// <summary>Why the crafting bench refused (M4-E5).</summary>
-    public enum CraftRefusal
-    {
-        /// <summary>
-        /// None comes first, so a default CraftRefusal means no refusal.
-        /// </summary>
-        None,
-
-        NotCraftable,           // a resource has no recipe of its own
-
-        NotEnoughResource,
-
-        /// <summary>Crafting and repairing happen at a bench you can reach,
-        /// which means your own claim (PRODUCT_PRINCIPLES.md §11, §14.3).</summary>
-        NotYourClaim,
-
-        NoRoom,
-        NothingToRepair,
-    }
-
     /// <summary>
     ///     Pure rules for crafting and repairing (M4-E5), so the arithmetic is
     ///     testable without a network or a scene.

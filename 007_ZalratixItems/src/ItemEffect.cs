@@ -1,6 +1,7 @@
 namespace Zalratix.Items
 {
-    /// <summary>
+    /// <summary>What an item does when you use it, as a value rather than a method.</summary>
+    /// <remarks>
     ///     What using an item does, as a named behaviour.
     ///
     ///     <para>An item's data names one of these rather than containing code
@@ -8,18 +9,20 @@ namespace Zalratix.Items
     ///     and Projectile references as data, and a third kind of link —
     ///     behaviour — stays an enum until more than one consumer needs the
     ///     same switch, at which point it becomes a strategy reference.</para>
-    /// </summary>
+    /// </remarks>
     public enum ItemEffect
     {
-        /// <summary>
+        /// <summary>Nothing — an item that cannot be used on its own.</summary>
+        /// <remarks>
         /// First, so an unset effect is None and the item is not usable. Unity stores enums by
         /// value, so do not reorder.
-        /// </summary>
+        /// The order sets each value's number, and None must stay first as the default.
+        /// </remarks>
         None,
         Parachute,
         JumpBoots,
         Fly,
         Fireball,
-        Torch,
+        Torch
     }
 }

@@ -1,20 +1,5 @@
 namespace Zalratix.Items
 {
-    /// <summary>A failure is part of the result rather than an exception, so
-    /// one place owns the rule for what the inventory UI is allowed to
-    /// attempt (PRODUCT_PRINCIPLES.md §9.1, items.use).</summary>
-    public enum ItemUseOutcome
-    {
-        /// <summary>
-        /// Used is the zero value, so a default ItemUseResult reads as succeeded; refusals must set
-        /// Outcome, as Refused does.
-        /// </summary>
-        Used,
-        EmptySlot,
-        NotUsable,
-        Spent,
-    }
-
     /// <summary>
     ///     What one use produced, for the action pipeline to log and for the
     ///     client to show feedback (items.use's event side: item.used /

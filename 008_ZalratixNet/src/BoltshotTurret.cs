@@ -200,10 +200,10 @@ namespace Zalratix.Net
             bolt.ServerConfigure(
                 spawnPosition,
                 _aimDirection,
-                ownerConnectionId: -1,
-                owner: gameObject,
+                shooterId: -1,
+                shooter: gameObject,
                 damage: _trapSettings.TurretDamage,
-                source: DamageSource.Turret);
+                source: DamageSource.Trap);
             NetworkServer.Spawn(bolt.gameObject);
         }
 
@@ -299,7 +299,7 @@ namespace Zalratix.Net
             switch (phase)
             {
                 case TrapPhase.Telegraphing: colour = _warningColour; break;
-                case TrapPhase.Active: colour = _lethalColour; break;
+                case TrapPhase.Striking: colour = _lethalColour; break;
                 // Idle phases show dormant colour while disarmed.
                 default: colour = _armed ? _idleColour : _dormantColour; break;
             }

@@ -43,5 +43,8 @@ namespace Zalratix.Net
             }
             _mining.CmdExcavate(cell, null);
         }
+
+        /// <summary>Whether the voxel lies inside the claim this editor is limited to.</summary>
+        private bool Contains(Vector3Int cell) => _claimVolume.Contains(cell);
     }
 }

@@ -160,7 +160,7 @@ namespace Zalratix.Net
                 _bodyStyle);
             GUILayout.Space(8f);
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Yes, send them")) AnswerConsent(DiagnosticsConsent.State.Allowed);
+            if (GUILayout.Button("Yes, send them")) AnswerConsent(DiagnosticsConsent.State.Granted);
             if (GUILayout.Button("No thanks")) AnswerConsent(DiagnosticsConsent.State.Declined);
             GUILayout.EndHorizontal();
             GUILayout.EndArea();
@@ -190,7 +190,7 @@ namespace Zalratix.Net
             bool after = GUILayout.Toggle(allowed, " Also send diagnostics when something goes wrong");
             if (after != allowed)
             {
-                DiagnosticsConsent.Set(after ? DiagnosticsConsent.State.Allowed
+                DiagnosticsConsent.Set(after ? DiagnosticsConsent.State.Granted
                                              : DiagnosticsConsent.State.Declined);
                 Log.Info("client", "client.consent", LogField.Tag("state", DiagnosticsConsent.Current.ToString()));
             }

@@ -664,7 +664,7 @@ namespace Zalratix.Net
             {
                 DrawEffectIcon(
                     new Rect(x, y, SlotSize, SlotSize),
-                    ItemEffect.FlyTarget,
+                    ItemEffect.Fly,
                     state.FlySeconds,
                     _itemSettings.FlySeconds,
                     new Color(0.55f, 0.50f, 0.90f));

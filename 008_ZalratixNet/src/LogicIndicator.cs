@@ -58,8 +58,8 @@ namespace Zalratix.Net
                 case LogicNodeKind.And:      return new Color(0.30f, 0.45f, 0.85f);
                 case LogicNodeKind.Or:       return new Color(0.35f, 0.70f, 0.40f);
                 case LogicNodeKind.Xor:      return new Color(0.80f, 0.30f, 0.32f);
-                case LogicNodeKind.Latch:    return new Color(0.70f, 0.45f, 0.85f);
-                case LogicNodeKind.Delay:    return new Color(0.90f, 0.65f, 0.25f);
+                case LogicNodeKind.Sequence: return new Color(0.70f, 0.45f, 0.85f);
+                case LogicNodeKind.Timer:    return new Color(0.90f, 0.65f, 0.25f);
                 case LogicNodeKind.Not:      return new Color(0.45f, 0.47f, 0.52f);
                 default:                     return new Color(0.55f, 0.58f, 0.62f);
             }

@@ -198,7 +198,7 @@ namespace Zalratix.Net
 
             // Every interruption is passed to the channel as Manual, whatever the code. The real
             // reason lives only in the code string.
-            _channel.Cancel(ExtractionCancelReason.Manual);
+            _channel.Cancel(ExtractionCancelReason.Released);
             _breaking = false;
             _progress = 0f;
 

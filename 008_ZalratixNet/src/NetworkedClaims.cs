@@ -134,7 +134,7 @@ namespace Zalratix.Net
             // TryPlace.
             if (string.IsNullOrEmpty(playerId))
             {
-                TargetRefused(sender, ClaimRegistry.Explain(ClaimRefusal.NoIdentity));
+                TargetRefused(sender, ClaimRegistry.Explain(ClaimRefusal.NoOwner));
                 return;
             }
 

@@ -174,8 +174,8 @@ namespace Zalratix.Net
             NetworkedProjectile bolt = Instantiate(_boltPrefab, origin, Quaternion.LookRotation(aim));
             bolt.ServerConfigure(
                 origin, aim, -1, gameObject, _combat.EnemyDamage, DamageSource.Enemy,
-                knockbackPercent: 0,
-                knockback: 0f);
+                burnRadius: 0,
+                blastRadius: 0f);
             NetworkServer.Spawn(bolt.gameObject);
         }
 
@@ -322,7 +322,7 @@ namespace Zalratix.Net
 
             Color colour = state switch
             {
-                EnemyState.Chase or EnemyState.Attack => _engagedColour,
+                EnemyState.Chasing or EnemyState.Attacking => _engagedColour,
                 EnemyState.Dead => _deadColour,
                 _ => _idleColour,
             };

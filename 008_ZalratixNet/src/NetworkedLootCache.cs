@@ -186,7 +186,7 @@ namespace Zalratix.Net
                 return;
             }
 
-            ServerCancel(ExtractionCancelReason.Manual);
+            ServerCancel(ExtractionCancelReason.Released);
         }
 
         // --------------------------- server loop / resolution -------------------
@@ -230,7 +230,7 @@ namespace Zalratix.Net
         {
             if (_channellerHealth == null || !_channellerHealth.IsAlive)
             {
-                ServerCancel(ExtractionCancelReason.Killed);
+                ServerCancel(ExtractionCancelReason.Died);
                 return false;
             }
 
@@ -315,7 +315,7 @@ namespace Zalratix.Net
         private void HandleChannellerDamaged(DamageInfo damage)
         {
             // Any damage cancels, whatever its amount.
-            ServerCancel(ExtractionCancelReason.Damaged);
+            ServerCancel(ExtractionCancelReason.TookDamage);
         }
 
         private bool ServerInRange(Transform raider)

@@ -149,10 +149,10 @@ namespace Zalratix.Net
         {
             switch (grant.Kind)
             {
-                case RaiderAbilityKind.Parachute:
+                case RaiderAbilityKind.Inverted:
                     _body.GrantParachute(grant.Seconds);
                     break;
-                case RaiderAbilityKind.Flight:
+                case RaiderAbilityKind.Phased:
                     _body.GrantFlight(grant.Seconds);
                     break;
                 case RaiderAbilityKind.Launch:

@@ -193,9 +193,9 @@ namespace Zalratix.Net
         {
             switch (phase)
             {
-                case RaidPhase.InBase: return "Find the cache and hold E to extract.";
-                case RaidPhase.Extracting: return "You have the loot — return to the entrance.";
-                case RaidPhase.Extracted: return "Raid complete.";
+                case RaidPhase.Infiltrating: return "Find the cache and hold E to extract.";
+                case RaidPhase.Escaping: return "You have the loot — return to the entrance.";
+                case RaidPhase.Complete: return "Raid complete.";
                 // Any phase not listed, including values added later, falls back to the waiting
                 // hint.
                 default: return "Waiting to enter the base.";

@@ -220,7 +220,7 @@ namespace Zalratix.Net
                 _raider.AimDirection,
                 ConnectionId,
                 gameObject,
-                lifetime: -1f);
+                damage: -1f);
             // Spawned only after ServerConfigure, so clients receive a projectile that is already
             // set up.
             NetworkServer.Spawn(projectile.gameObject);

@@ -245,7 +245,7 @@ namespace Zalratix.Net
             // Offset 60 m on x and z from spawn, so the claim sits away from where players appear.
             Vector3Int corner = claims.VoxelOf(centre + new Vector3(60f, 0f, 60f));
             ClaimRefusal refusal = default;
-            Claim claim = claims.Registry.TryPlace(ScenarioOwnerId, corner, ref refusal);
+            Claim claim = claims.Registry.TryPlace(ScenarioOwnerId, corner, out refusal);
             if (claim == null)
             {
                 Debug.LogError($"{LogPrefix} scenario={_scenario} FAIL reason=claim-refused-{refusal}");
@@ -421,9 +421,9 @@ namespace Zalratix.Net
             Zalratix.BuildMode.BasePlan plan = new Zalratix.BuildMode.BasePlan(
                 bases.Grid, bases.Registry, null);
             if (plan.Place("pressure_plate", new Vector3Int(24, 0, 24), 0, 0)
-                    != Zalratix.BuildMode.PlacementResult.Ok
+                    != Zalratix.BuildMode.PlacementResult.Placed
                 || plan.Place("door", new Vector3Int(26, 0, 24), 0, 0)
-                    != Zalratix.BuildMode.PlacementResult.Ok)
+                    != Zalratix.BuildMode.PlacementResult.Placed)
             {
                 ServerFail("could-not-place-pieces");
                 return;
@@ -433,7 +433,7 @@ namespace Zalratix.Net
             // above.
             _plateId = plan.IdAt(0);
             _doorId = plan.IdAt(1);
-            if (plan.AddLink(_plateId, 0, _doorId, 0) != Zalratix.BuildMode.LinkResult.Ok)
+            if (plan.AddLink(_plateId, 0, _doorId, 0) != Zalratix.BuildMode.LinkResult.Linked)
             {
                 ServerFail("could-not-wire");
                 return;
@@ -568,7 +568,7 @@ namespace Zalratix.Net
             Zalratix.BuildMode.BasePlan plan = new Zalratix.BuildMode.BasePlan(
                 bases.Grid, bases.Registry, null);
             if (plan.Place("one_way_door", new Vector3Int(24, 0, 24), 0, 0)
-                    != Zalratix.BuildMode.PlacementResult.Ok)
+                    != Zalratix.BuildMode.PlacementResult.Placed)
             {
                 ServerFail("could-not-place-door");
                 return;
@@ -655,7 +655,7 @@ namespace Zalratix.Net
             Vector3 centre = worldServer != null ? worldServer.SpawnPosition : Vector3.zero;
             Vector3Int corner = claims.VoxelOf(centre + new Vector3(60f, 0f, 60f));
             ClaimRefusal refusal = default;
-            claim = claims.Registry.TryPlace(ScenarioOwnerId, corner, ref refusal);
+            claim = claims.Registry.TryPlace(ScenarioOwnerId, corner, out refusal);
             if (claim == null)
             {
                 ServerFail($"claim-refused-{refusal}");

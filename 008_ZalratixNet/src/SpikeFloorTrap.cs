@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Zalratix.Combat;
 using Zalratix.Config;
 using Zalratix.Traps;
@@ -75,6 +76,35 @@ namespace Zalratix.Net
         /// <summary>Seconds of flash left from the moment of arming.</summary>
         [SyncVar]
         private float _armingFlash;
+
+        // Weaver-style SyncVar properties: each sets its field and its dirty bit.
+        public TrapPhase Network_phase
+        {
+            get => _phase;
+            [param: In]
+            set => GeneratedSyncVarSetter(value, ref _phase, 1ul, OnPhaseReplicated);
+        }
+
+        public float Network_phaseProgress
+        {
+            get => _phaseProgress;
+            [param: In]
+            set => GeneratedSyncVarSetter(value, ref _phaseProgress, 2ul, null);
+        }
+
+        public bool Network_armed
+        {
+            get => _armed;
+            [param: In]
+            set => GeneratedSyncVarSetter(value, ref _armed, 4ul, OnArmedReplicated);
+        }
+
+        public float Network_armingFlash
+        {
+            get => _armingFlash;
+            [param: In]
+            set => GeneratedSyncVarSetter(value, ref _armingFlash, 8ul, null);
+        }
 
         private readonly Collider[] _overlapBuffer = new Collider[32];
         private readonly HashSet<IDamageable> _struckThisFiring = new HashSet<IDamageable>();
@@ -290,13 +320,13 @@ namespace Zalratix.Net
 
                 switch (phase)
                 {
-                    case TrapPhase.Telegraph:
+                    case TrapPhase.Telegraphing:
                         // The telegraph raises the spikes only part way. With the default Ys of
                         // -0.9 and 0.35, full progress gives a local Y of -0.9 + 1.25 * 0.35 ≈
                         // -0.46.
                         upness = Mathf.Lerp(0.0f, 0.35f, progress);
                         break;
-                    case TrapPhase.Lethal:
+                    case TrapPhase.Striking:
                         upness = 1.0f;
                         break;
                     case TrapPhase.Cooldown:
@@ -323,10 +353,10 @@ namespace Zalratix.Net
 
             switch (phase)
             {
-                case TrapPhase.Telegraph:
+                case TrapPhase.Telegraphing:
                     tint = _warningColour;
                     break;
-                case TrapPhase.Lethal:
+                case TrapPhase.Striking:
                     tint = _lethalColour;
                     break;
                 default:

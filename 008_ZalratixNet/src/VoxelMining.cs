@@ -239,9 +239,9 @@ namespace Zalratix.Net
             if (inventory == null) return;
 
             bool isNode = type.IsResourceNode();
-            // ForesightN voxels pay the crafting resource; every other type pays the building
+            // ResourceCrafting voxels pay the crafting resource; every other type pays the building
             // resource.
-            string resourceId = type == VoxelType.ForesightN ? CraftingResourceId : BuildingResourceId;
+            string resourceId = type == VoxelType.ResourceCrafting ? CraftingResourceId : BuildingResourceId;
             int units = isNode ? _yieldPerNode : _settings.DigYieldPerVoxel;
 
             // Digging inside one's own claim pays into the stash, anywhere else into the pack.
@@ -252,8 +252,8 @@ namespace Zalratix.Net
             SessionDebrief.Count(isNode ? "resources mined" : "voxels dug", isNode ? units : 1);
             // The voxel is cleared only after payment succeeds, so a dig refused for a full pack
             // or stash leaves the ground standing and can be retried.
-            _world.SetVoxel(voxel, VoxelType.Air);
-            RpcVoxelChanged(voxel, (byte)VoxelType.Air);
+            _world.SetVoxel(voxel, VoxelType.Empty);
+            RpcVoxelChanged(voxel, (byte)VoxelType.Empty);
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace Zalratix.Net
 
             // Unloaded or already empty voxels are dropped without telling the player.
             if (!_world.World.TryGetLoadedVoxel(voxel.x, voxel.y, voxel.z, out VoxelType type)
-                || type == VoxelType.Air)
+                || type == VoxelType.Empty)
             {
                 return;
             }
@@ -299,18 +299,26 @@ namespace Zalratix.Net
             if (inventory == null) return;
 
             bool isNode = type.IsResourceNode();
-            string resourceId = type == VoxelType.ForesightN ? CraftingResourceId : BuildingResourceId;
+            string resourceId = type == VoxelType.ResourceCrafting ? CraftingResourceId : BuildingResourceId;
             int units = isNode ? _yieldPerNode : _settings.DigYieldPerVoxel;
 
             // Always inside the player's own claim, so it always pays into the stash.
             if (!TryPay(inventory, sender, resourceId, units, true)) return;
 
             SessionDebrief.Count(isNode ? "resources mined" : "voxels dug", isNode ? units : 1);
-            _world.SetVoxel(voxel, VoxelType.Air);
-            RpcVoxelChanged(voxel, (byte)VoxelType.Air);
+            _world.SetVoxel(voxel, VoxelType.Empty);
+            RpcVoxelChanged(voxel, (byte)VoxelType.Empty);
         }
 
         // ---- picking ---------------------------------------------------
+
+        /// <summary>The terrain voxel or resource node the ray from the eye reaches, and its type.</summary>
+        private bool TryFindDiggable(Vector3 eye, Vector3 direction, out Vector3Int voxel, out VoxelType type)
+        {
+            type = VoxelType.Empty;
+            return TryPickTerrain(new Ray(eye, direction), out voxel, out _)
+                && _world.World.TryGetLoadedVoxel(voxel.x, voxel.y, voxel.z, out type);
+        }
 
         /// <summary>
         /// Walks along the ray in half-voxel steps up to
@@ -338,7 +346,7 @@ namespace Zalratix.Net
                 // Consecutive samples in the same voxel are looked up only once.
                 if (here == last) continue;
                 last = here;
-                if (!_world.World.TryGetLoadedVoxel(here.x, here.y, here.z, out VoxelType type) || type == VoxelType.Air) continue;
+                if (!_world.World.TryGetLoadedVoxel(here.x, here.y, here.z, out VoxelType type) || type == VoxelType.Empty) continue;
                 // A built piece in front stops the ray, so ground behind it cannot be picked
                 // through it.
                 if (!type.IsTerrain() && !type.IsResourceNode()) return false;

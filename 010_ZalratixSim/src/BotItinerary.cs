@@ -7,20 +7,6 @@ using UnityEngine;
 namespace Zalratix.Sim
 {
     /// <summary>
-    /// Actions the itinerary can hold. The pilot itself only carries out WalkTo and Wait; every
-    /// other kind stops it until the harness calls CompleteAction.
-    /// </summary>
-    public enum BotActionKind
-    {
-        WalkTo,
-        Mine,
-        Place,
-        Restart,
-        Die,
-        Wait,
-    }
-
-    /// <summary>
     /// One step of a plan. Amount is overloaded by kind: a mine count for Mine, seconds for Wait,
     /// and unused otherwise.
     /// </summary>

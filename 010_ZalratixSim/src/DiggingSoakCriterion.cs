@@ -137,7 +137,7 @@ namespace Zalratix.Sim
             {
                 // Each dig gets its own tick, so each edit is stamped with a distinct time.
                 probe.World.CurrentTick++;
-                if (probe.Dig(targets[index]) != VoxelType.Air)
+                if (probe.Dig(targets[index]) != VoxelType.Empty)
                 {
                     result.VoxelsDug++;
                 }
@@ -302,12 +302,12 @@ namespace Zalratix.Sim
                 int z = size.z / 2 + bursts * 11;
                 // Fails both if the edit reports success and if the floor reads as air anyway, in
                 // case it was removed without reporting success.
-                if (sim.World.SetVoxel(x, 0, z, VoxelType.Air))
+                if (sim.World.SetVoxel(x, 0, z, VoxelType.Empty))
                 {
                     Fail(result, "bedrock", $"the world floor at ({x}, {z}) was removed");
                     break;
                 }
-                if (sim.World.SampleVoxel(x, 0, z) == VoxelType.Air)
+                if (sim.World.SampleVoxel(x, 0, z) == VoxelType.Empty)
                 {
                     Fail(result, "bedrock", $"the world floor at ({x}, {z}) is missing");
                     break;
@@ -324,7 +324,7 @@ namespace Zalratix.Sim
             {
                 Vector3Int target = targets[index];
                 VoxelType now = sim.World.SampleVoxel(target.x, target.y, target.z);
-                if (now != VoxelType.Air)
+                if (now != VoxelType.Empty)
                 {
                     Fail(result, "lost excavation",
                         $"{target} was dug out but reads {now} after restart {restart}");

@@ -263,12 +263,12 @@ namespace Zalratix.Sim
             VoxelType type = World.SampleVoxel(voxel.x, voxel.y, voxel.z);
             // Only terrain and resource nodes can be dug; anything else, such as placed items,
             // reports air and is left alone.
-            if (type == VoxelType.Air || (!type.IsTerrain() && !type.IsResourceNode()))
+            if (type == VoxelType.Empty || (!type.IsTerrain() && !type.IsResourceNode()))
             {
-                return VoxelType.Air;
+                return VoxelType.Empty;
             }
             // A refused edit, such as at bedrock, also returns air.
-            return World.SetVoxel(voxel, VoxelType.Air) ? type : VoxelType.Air;
+            return World.SetVoxel(voxel, VoxelType.Empty) ? type : VoxelType.Empty;
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace Zalratix.Sim
 
                             // Removed without checking the SetVoxel result, so a refused edit
                             // still reports the node as mined.
-                            World.SetVoxel(x, y, z, VoxelType.Air);
+                            World.SetVoxel(x, y, z, VoxelType.Empty);
                             mined = new Vector3Int(x, y, z);
                             return type;
                         }
@@ -316,7 +316,7 @@ namespace Zalratix.Sim
                 }
             }
             // mined is left at the centre voxel when nothing is found.
-            return VoxelType.Air;
+            return VoxelType.Empty;
         }
 
         public Vector3Int ChunkOf(Vector3 position)

@@ -126,13 +126,13 @@ namespace Zalratix.Sim
                 {
                     sinceActivity = 0f;
                     Vector3Int dug;
-                    VoxelType was = sim.MineNearestNode(position, reach: 10, out dug);
-                    if (was != VoxelType.Air)
+                    VoxelType was = sim.MineNearestNode(position, reachVoxels: 10, out dug);
+                    if (was != VoxelType.Empty)
                     {
                         result.NodesMined++;
                         // A mined node must read back as air after every later restart; a later
                         // edit at the same voxel overwrites the expectation.
-                        expected[dug] = VoxelType.Air;
+                        expected[dug] = VoxelType.Empty;
                     }
                 }
 
@@ -143,9 +143,9 @@ namespace Zalratix.Sim
                 {
                     Vector3Int placed = sim.VoxelOf(position + Vector3.up * 2f);
                     // Only a placement the world accepted is expected to persist or counted.
-                    if (sim.World.SetVoxel(placed, VoxelType.Wood))
+                    if (sim.World.SetVoxel(placed, VoxelType.Flammable))
                     {
-                        expected[placed] = VoxelType.Wood;
+                        expected[placed] = VoxelType.Flammable;
                         result.VoxelsPlaced++;
                     }
 

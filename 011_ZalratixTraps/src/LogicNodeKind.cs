@@ -22,6 +22,8 @@ namespace Zalratix.Traps
         /// <summary>Retriggerable wire-output window.</summary>
         Timer,
         /// <summary>Trap input node; ORs all connected inputs.</summary>
-        Sink
+        Sink,
+        /// <summary>Exclusive or; named by the indicator's colour key, not yet evaluated by the graph.</summary>
+        Xor
     }
 }

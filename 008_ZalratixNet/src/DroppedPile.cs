@@ -223,7 +223,7 @@ namespace Zalratix.Net
             {
                 // The pack may take only part of a stack. What is left stays in the pile with its
                 // count reduced, and it is written back because the list holds a copy.
-                int added = inventory.ServerGiveResource(item.DefinitionId, item.StackCount);
+                int added = item.StackCount - inventory.ServerGiveResource(item.DefinitionId, item.StackCount);
                 if (added <= 0)
                 {
                     TargetTold(sender, "No room in your pack.");

@@ -74,6 +74,7 @@ namespace UnityEngine.InputSystem
         public KeyControl vKey => this[Key.V];
         public KeyControl wKey => this[Key.W];
         public KeyControl xKey => this[Key.X];
+        public KeyControl f2Key => this[Key.F2];
         public KeyControl tabKey => this[Key.Tab];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl backspaceKey => this[Key.Backspace];

@@ -1,0 +1,66 @@
+using UnityEngine;
+using Xunit;
+using Zalratix.Config;
+using Zalratix.RaiderController;
+
+namespace Zalratix.Tests
+{
+    public sealed class RaiderTests : HostSceneTest
+    {
+        [Fact]
+        public void TheLocalRaiderWalksRunsJumpsAndLandsOnTheVoxelGround()
+        {
+            Start();
+            Frames(120);
+            MovementSettings movement = GameConfigProvider.Current.Movement;
+            Transform raider = LocalRaider.transform;
+
+            Vector3 before = raider.position;
+            Play("press w 60", "wait 60");
+            float walked = Horizontal(raider.position - before);
+            Assert.InRange(walked, movement.WalkSpeed * 0.7f, movement.WalkSpeed * 1.1f);
+
+            before = raider.position;
+            Play("down shift", "press s 60", "wait 60", "up shift");
+            float ran = Horizontal(raider.position - before);
+            Assert.InRange(ran, movement.RunSpeed * 0.7f, movement.RunSpeed * 1.1f);
+
+            float ground = raider.position.y;
+            Play("press space", "wait 10");
+            Assert.False(LocalRaider.Body.Grounded);
+            Assert.True(raider.position.y > ground + 0.5f);
+            Play("wait 60");
+            Assert.True(LocalRaider.Body.Grounded);
+            Assert.InRange(raider.position.y, ground - 0.1f, ground + 0.1f);
+        }
+
+        private static float Horizontal(Vector3 moved) => new Vector2(moved.x, moved.z).magnitude;
+    }
+
+    public sealed class SpeedBudgetTests
+    {
+        [Fact]
+        public void ABurstFitsTheWindowButSustainedExcessIsClamped()
+        {
+            // Run 7.5 m/s with a 1.5 tolerance over one second: 11.25 m a window.
+            var budget = new ServerSpeedBudget(7.5f, 1.5f, 1f);
+            Assert.Equal(10f, budget.Allow(10f, 1f / 30f), 3);
+            Assert.Equal(0, budget.Clamps);
+
+            // Asking 15 m/s for three seconds gets the window's 11.25 m/s and no more.
+            float lastSecond = 0f;
+            for (int tick = 0; tick < 90; tick++)
+            {
+                float allowed = budget.Allow(0.5f, 1f / 30f);
+                if (tick >= 60) lastSecond += allowed;
+            }
+
+            Assert.InRange(lastSecond, 10.7f, 11.3f);
+            Assert.True(budget.Clamps > 0);
+            Assert.InRange(budget.SustainedSpeed, 10.7f, 11.3f);
+
+            budget.Reset();
+            Assert.Equal(0.5f, budget.Allow(0.5f, 1f / 30f), 3);
+        }
+    }
+}

@@ -14,7 +14,7 @@ namespace Zalratix.Host
     /// the HUD is printed whenever what it shows changes.
     /// <code>
     /// press KEY [FRAMES]   press a key, released after FRAMES frames (1)
-    /// down KEY | up KEY    hold a key until told otherwise
+    /// down KEY | up KEY    hold a key until told otherwise; KEY mouse holds the left button (a drag)
     /// look DX DY           move the mouse by DX, DY pixels (turns the view while it is captured)
     /// point X Y            move the pointer to X, Y (HUD coordinates: from the top left)
     /// click [X Y | TEXT]   left click at the pointer, at X, Y, or on the button showing TEXT
@@ -61,10 +61,9 @@ namespace Zalratix.Host
                         After(words.Length > 2 ? int.Parse(words[2]) : 1, () => InputFeed.SetKey(key, false));
                         break;
                     case "down":
-                        InputFeed.SetKey(KeyOf(words[1]), true);
-                        break;
                     case "up":
-                        InputFeed.SetKey(KeyOf(words[1]), false);
+                        if (words[1] == "mouse") InputFeed.SetButton(0, words[0] == "down");
+                        else InputFeed.SetKey(KeyOf(words[1]), words[0] == "down");
                         break;
                     case "look":
                         InputFeed.Look(new Vector2(Number(words[1]), Number(words[2])));

@@ -39,6 +39,7 @@ namespace Zalratix.Net
         private int _hoveredId;
         private int _menuId;
         private Vector2 _menuPosition;
+        private Rect _menuRect;
         private int _inspectId;
 
         /// <summary>
@@ -416,7 +417,8 @@ namespace Zalratix.Net
         private void HandleItemMouse(Rect rect, ItemInstance item, bool isStash)
         {
             Event e = Event.current;
-            if (!rect.Contains(e.mousePosition))
+            // The open menu is drawn over the grid, so a press on it is the menu's, not the item's below.
+            if (!rect.Contains(e.mousePosition) || (_menuId != 0 && _menuRect.Contains(e.mousePosition)))
             {
                 return;
             }
@@ -792,6 +794,7 @@ namespace Zalratix.Net
             // Each row is 26 pixels plus 8 of padding, so a pack item's menu is 26 * 5 + 8 = 138
             // pixels tall.
             Rect menu = new Rect(_menuPosition.x, _menuPosition.y, 220f, 26f * rows + 8f);
+            _menuRect = menu;
             DrawBox(menu, new Color(0.05f, 0.06f, 0.08f, 0.96f));
 
             float y = menu.y + 4f;

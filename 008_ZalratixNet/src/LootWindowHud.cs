@@ -127,6 +127,9 @@ namespace Zalratix.Net
                     RequestTake(line);
                     // Consumes the click so no other GUI handles it in this pass.
                     Event.current.Use();
+                    // On a host the answer (a new offer, or a close) may already have replaced the
+                    // lists this loop was reading.
+                    break;
                 }
                 cursorY += RowHeight;
             }

@@ -86,8 +86,12 @@ namespace Zalratix.RaiderController
             if ((flags & CollisionFlags.Above) != 0 && velocity.y > 0f) velocity.y = 0f;
             if ((flags & CollisionFlags.Sides) != 0)
             {
-                // A wall takes the speed it stopped, so the body slides rather than pushing on.
+                // A wall takes the speed it stopped, so the body slides rather than pushing on. Being
+                // pushed out of something adds no speed of its own.
                 Vector3 moved = (_controller.transform.position - before) / delta;
+                moved.y = 0f;
+                float speed = new Vector2(velocity.x, velocity.z).magnitude;
+                if (moved.magnitude > speed) moved = moved.normalized * speed;
                 velocity.x = moved.x;
                 velocity.z = moved.z;
             }

@@ -1,7 +1,8 @@
 // Stand-in for the part of Unity's player that runs a scene: the component messages in
 // Unity's order (Awake and OnEnable on activation, Start before the first Update, then Update,
-// LateUpdate and OnGUI each frame, OnDisable and OnDestroy on Destroy, OnApplicationQuit on
-// quit) and Time. The host program and the tests call it; the project never does.
+// LateUpdate and OnGUI each frame, OnDisable and OnDestroy on Destroy; on quit OnApplicationQuit,
+// then OnDisable to all, then OnDestroy) and Time. The host program and the tests call it; the
+// project never does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -68,10 +69,12 @@ namespace UnityEngine
             FlushDestroyed();
         }
 
-        /// <summary>Quits: OnApplicationQuit to every behaviour, then the scene is torn down.</summary>
+        /// <summary>Quits: OnApplicationQuit to every behaviour, then OnDisable to every one, then the scene is torn down.</summary>
         public static void Quit()
         {
-            Broadcast(Ordered(), "OnApplicationQuit", started: false);
+            Behaviour[] all = Ordered();
+            Broadcast(all, "OnApplicationQuit", started: false);
+            foreach (Behaviour behaviour in all) Disable(behaviour);
             Reset();
         }
 

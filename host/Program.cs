@@ -18,6 +18,7 @@ namespace Zalratix.Host
     public static class Program
     {
         private const float FrameSeconds = 1f / 60f;
+        private const double MaximumDeltaSeconds = 1d / 3d;
 
         public static int Main(string[] args)
         {
@@ -53,7 +54,7 @@ namespace Zalratix.Host
 
             var terminal = new Terminal(Console.Out);
             var clock = Stopwatch.StartNew();
-            long frame = 0;
+            double last = 0d;
             while (!quit.IsSet)
             {
                 while (terminal.Ready && lines.TryTake(out string line))
@@ -61,11 +62,14 @@ namespace Zalratix.Host
                     if (!terminal.Run(line)) quit.Set();
                 }
 
-                PlayerLoop.Frame(FrameSeconds);
+                // Time advances by the real time the last frame took, as a player's clock does,
+                // up to a third of a second for a frame that stalled.
+                double now = clock.Elapsed.TotalSeconds;
+                PlayerLoop.Frame((float)Math.Min(now - last, MaximumDeltaSeconds));
+                last = now;
                 terminal.AfterFrame();
 
-                frame++;
-                double ahead = frame * FrameSeconds - clock.Elapsed.TotalSeconds;
+                double ahead = now + FrameSeconds - clock.Elapsed.TotalSeconds;
                 if (ahead > 0) quit.Wait(TimeSpan.FromSeconds(ahead));
             }
 

@@ -14,7 +14,7 @@ namespace Zalratix.Host
     /// the HUD is printed whenever what it shows changes.
     /// <code>
     /// press KEY [FRAMES]   press a key, released after FRAMES frames (1)
-    /// down KEY | up KEY    hold a key until told otherwise
+    /// down KEY | up KEY    hold a key (or mouse, rmouse: a mouse button) until told otherwise
     /// look DX DY           move the mouse by DX, DY pixels (turns the view while it is captured)
     /// point X Y            move the pointer to X, Y (HUD coordinates: from the top left)
     /// click [X Y | TEXT]   left click at the pointer, at X, Y, or on the button showing TEXT
@@ -61,10 +61,10 @@ namespace Zalratix.Host
                         After(words.Length > 2 ? int.Parse(words[2]) : 1, () => InputFeed.SetKey(key, false));
                         break;
                     case "down":
-                        InputFeed.SetKey(KeyOf(words[1]), true);
+                        if (!SetMouse(words[1], true)) InputFeed.SetKey(KeyOf(words[1]), true);
                         break;
                     case "up":
-                        InputFeed.SetKey(KeyOf(words[1]), false);
+                        if (!SetMouse(words[1], false)) InputFeed.SetKey(KeyOf(words[1]), false);
                         break;
                     case "look":
                         InputFeed.Look(new Vector2(Number(words[1]), Number(words[2])));
@@ -164,6 +164,14 @@ namespace Zalratix.Host
             }
 
             return false;
+        }
+
+        /// <summary>Holds or lets go of a mouse button named mouse (left) or rmouse (right).</summary>
+        private static bool SetMouse(string name, bool down)
+        {
+            int button = name == "mouse" ? 0 : name == "rmouse" ? 1 : -1;
+            if (button >= 0) InputFeed.SetButton(button, down);
+            return button >= 0;
         }
 
         private static float Number(string word) => float.Parse(word, NumberStyles.Float, CultureInfo.InvariantCulture);

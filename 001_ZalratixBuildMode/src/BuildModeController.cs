@@ -86,17 +86,15 @@ namespace Zalratix.BuildMode
 
             _plan = new BasePlan(_grid, _registry, null);
 
-            // Pieces are built under the plot, so they move with it.
+            // Pieces are built under a root of their own, laid on the plot, so binding to a claim
+            // moves the pieces and never the plot.
+            GameObject root = new GameObject("Build Root");
+            root.transform.SetParent(transform, false);
             if (_plot != null)
             {
-                _buildRoot = _plot.transform;
+                root.transform.SetPositionAndRotation(_plot.transform.position, _plot.transform.rotation);
             }
-            else
-            {
-                GameObject root = new GameObject("Build Root");
-                root.transform.SetParent(transform, false);
-                _buildRoot = root.transform;
-            }
+            _buildRoot = root.transform;
 
             if (_assembler != null)
             {
@@ -328,8 +326,9 @@ namespace Zalratix.BuildMode
                 _designerCamera.gameObject.SetActive(building);
                 if (building)
                 {
-                    // Frame the plot, or the claim's volume when there is no plot.
-                    _designerCamera.Initialise(_plot != null ? _plot.WorldBounds : _claimBounds);
+                    // Frame the claim's volume while bound to a claim or when there is no plot,
+                    // otherwise the plot.
+                    _designerCamera.Initialise(_plot != null && ClaimId == 0 ? _plot.WorldBounds : _claimBounds);
                 }
             }
 

@@ -460,7 +460,7 @@ namespace Zalratix.Net
         /// <summary>The base-store record name for a claim.</summary>
         public static string NameFor(int claimId) => $"claim-{claimId}";
 
-        private int CostOf(string json)
+        public int CostOf(string json)
         {
             var plan = new BasePlan(_grid, _registry, null);
             if (!BasePlanStore.LoadFromJson(json, plan))

@@ -406,10 +406,10 @@ namespace Zalratix.Net
             for (int i = 0; i < Registry.All.Count; i++)
             {
                 var claim = Registry.All[i];
-                // The name is null for any owner not in _ownerNames. The chest gets that null as
-                // it is, while the record is given a fallback in ToRecord.
+                // The name is null for any owner not in _ownerNames. The chest gets the same
+                // fallback the record is given in ToRecord.
                 _ownerNames.TryGetValue(claim.OwnerId, out string ownerName);
-                ServerSpawnChest(claim, ownerName);
+                ServerSpawnChest(claim, ToRecord(claim, ownerName).OwnerName);
             }
         }
 

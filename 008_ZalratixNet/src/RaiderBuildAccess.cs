@@ -164,6 +164,8 @@ namespace Zalratix.Net
             // Every claim marked edited when building started is cleared here when building stops.
             if (!building && _editingClaim != 0)
             {
+                // The session's own copy goes, so only the networked base stands there again.
+                _buildMode.Assembler?.Clear();
                 NetworkedBases.Instance?.SetLocallyEdited(_editingClaim, false);
                 _editingClaim = 0;
             }

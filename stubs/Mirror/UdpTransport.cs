@@ -3,6 +3,8 @@
 // sequence numbers, acknowledgements (cumulative plus a 64-packet mask) and resends, and carries
 // messages of any size in fragments; Channels.Unreliable is one datagram. Silence for Timeout
 // seconds ends a connection; a server-side disconnect first delivers what is still in flight.
+// While the player loop is held up (a frame that streams the world at spawn), a timer thread keeps
+// the link alive, so only a peer that is gone falls silent.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -11,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 
 namespace Mirror
@@ -39,6 +42,10 @@ namespace Mirror
         private bool _connected;
         private uint _nonce;
         private double _connectStarted, _lastConnectSent;
+
+        private Timer _keepAlive;
+        private volatile Peer[] _live = Array.Empty<Peer>();
+        private double _lastPump;
 
         public ushort Port
         {
@@ -101,6 +108,7 @@ namespace Mirror
 
             Prepare(socket);
             _server = socket;
+            StartKeepAlive();
         }
 
         public override void ServerStop()
@@ -139,6 +147,7 @@ namespace Mirror
         public override void ServerEarlyUpdate()
         {
             if (_server == null) return;
+            _lastPump = Now;
             EndPoint from = new IPEndPoint(_server.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
             while (_server != null && _server.Available > 0)
             {
@@ -194,10 +203,13 @@ namespace Mirror
                 }
             }
 
-            foreach (Peer peer in _peersById.Values.ToArray())
+            Peer[] live = _peersById.Values.ToArray();
+            foreach (Peer peer in live)
             {
                 if (peer.AckDue) SendAck(peer);
             }
+
+            _live = live;
         }
 
         public override void ServerLateUpdate()
@@ -264,6 +276,7 @@ namespace Mirror
             _connected = false;
             _connectStarted = Now;
             _lastConnectSent = double.MinValue;
+            StartKeepAlive();
         }
 
         public override void ClientConnect(Uri uri)
@@ -296,6 +309,8 @@ namespace Mirror
         {
             if (_client == null) return;
             double now = Now;
+            _lastPump = now;
+            _live = _connected ? new[] { _link } : Array.Empty<Peer>();
             if (!_connected)
             {
                 if (now - _connectStarted > Timeout)
@@ -326,7 +341,7 @@ namespace Mirror
                 }
 
                 if (length < 1 || !from.Equals(_link.EndPoint)) continue;
-                _link.LastReceived = now;
+                _link.LastReceived = Now;
                 byte type = _receive[0];
                 if (type == Bye)
                 {
@@ -366,11 +381,27 @@ namespace Mirror
         {
             ClientDisconnect();
             ServerStop();
+            _keepAlive?.Dispose();
+            _keepAlive = null;
         }
 
         private void OnDestroy() => Shutdown();
 
         // ---- both ends ----
+
+        /// <summary>Pings every live peer once a second while no update has run for KeepAlive seconds.</summary>
+        private void StartKeepAlive()
+        {
+            _lastPump = Now;
+            _keepAlive ??= new Timer(_ =>
+            {
+                if (Now - _lastPump < KeepAlive) return;
+                foreach (Peer peer in _live)
+                {
+                    if (!peer.Dead) SendControl(peer, Ping, 0);
+                }
+            }, null, 1000, 1000);
+        }
 
         private static void Prepare(Socket socket)
         {

@@ -174,10 +174,11 @@ namespace Mirror
         }
 
         /// <summary>
-        /// Gives a scene id to each scene object that has none: an active NetworkIdentity that is not a
-        /// registered prefab (asset id) and not spawned, keyed by its hierarchy path and its place among
-        /// objects with the same path (bit 63 clear: the game marks its own ids with it). Returns every
-        /// unspawned scene object, in creation order.
+        /// Gives a scene id to each scene object that has none: a NetworkIdentity that is not a
+        /// registered prefab (asset id), not spawned and not under an inactive parent (a prefab's
+        /// template; a scene object itself waits inactive until it is spawned), keyed by its
+        /// hierarchy path and its place among objects with the same path (bit 63 clear: the game
+        /// marks its own ids with it). Returns every unspawned scene object, in creation order.
         /// </summary>
         internal static List<NetworkIdentity> SceneObjects()
         {
@@ -185,7 +186,7 @@ namespace Mirror
             var found = new List<NetworkIdentity>();
             foreach (NetworkIdentity identity in FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID))
             {
-                if (identity.assetId != 0 || identity.netId != 0 || (identity.sceneId == 0 && !identity.gameObject.activeInHierarchy)) continue;
+                if (identity.assetId != 0 || identity.netId != 0 || (identity.sceneId == 0 && identity.gameObject.activeSelf && !identity.gameObject.activeInHierarchy)) continue;
                 string path = identity.name;
                 for (Transform parent = identity.transform.parent; parent != null; parent = parent.parent) path = parent.name + "/" + path;
                 seen.TryGetValue(path, out int index);

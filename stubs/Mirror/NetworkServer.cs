@@ -146,11 +146,12 @@ namespace Mirror
             UnityEngine.Object.Destroy(obj);
         }
 
-        /// <summary>Scene objects are spawned when the server starts.</summary>
+        /// <summary>Scene objects are woken and spawned when the server starts.</summary>
         internal static void SpawnObjects()
         {
             foreach (NetworkIdentity identity in NetworkIdentity.SceneObjects())
             {
+                if (!identity.gameObject.activeSelf) identity.gameObject.SetActive(true);
                 if (identity.gameObject.activeInHierarchy) SpawnObject(identity, null);
             }
         }

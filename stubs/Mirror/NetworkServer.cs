@@ -146,12 +146,17 @@ namespace Mirror
             UnityEngine.Object.Destroy(obj);
         }
 
-        /// <summary>Scene objects are woken and spawned when the server starts.</summary>
+        /// <summary>Scene objects are woken, all of them first, then spawned when the server starts.</summary>
         internal static void SpawnObjects()
         {
-            foreach (NetworkIdentity identity in NetworkIdentity.SceneObjects())
+            List<NetworkIdentity> sceneObjects = NetworkIdentity.SceneObjects();
+            foreach (NetworkIdentity identity in sceneObjects)
             {
                 if (!identity.gameObject.activeSelf) identity.gameObject.SetActive(true);
+            }
+
+            foreach (NetworkIdentity identity in sceneObjects)
+            {
                 if (identity.gameObject.activeInHierarchy) SpawnObject(identity, null);
             }
         }

@@ -62,8 +62,8 @@ namespace Zalratix.Tests
             client.WaitFor(new Regex(@"diff [1-9]\d* voxel\(s\)"));
 
             // Command: run on the server with the sender's connection, which names the player. The
-            // chest is set where the raider stood, so it steps back out of its way, staying in reach.
-            client.Type("press c", "press s 50", "wait 60", "hud");
+            // chest is set where the raider stood, which moves aside and stays in reach.
+            client.Type("press c", "wait 60", "hud");
             server.WaitFor(new Regex(@"Tess claimed ground at .* \(claim 1\)"));
             // SyncList: the claim reaches every client's copy of the claims.
             client.WaitFor(new Regex("Your ground"));

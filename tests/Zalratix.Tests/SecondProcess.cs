@@ -25,20 +25,7 @@ namespace Zalratix.Tests
 
         public SecondProcess(string folder, params string[] args)
         {
-            string host = Path.Combine(Path.GetDirectoryName(folder), "host");
-            if (!Directory.Exists(host))
-            {
-                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories)
-                    .Where(f => !Path.GetFileName(f).StartsWith("Zalratix.Tests") && !f.Contains("xunit") && !f.Contains("TestPlatform")))
-                {
-                    string copy = Path.Combine(host, Path.GetRelativePath(AppContext.BaseDirectory, file));
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
-                }
-
-                File.WriteAllText(Path.Combine(host, "Resources", GameConfigProvider.ResourcePath + ".json"), JsonUtility.ToJson(GameConfigProvider.Current));
-            }
-
+            string host = Build(folder);
             var start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
@@ -53,6 +40,26 @@ namespace Zalratix.Tests
             _process.ErrorDataReceived += (_, e) => { lock (_shown) _shown.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
+        }
+
+        /// <summary>
+        /// The build the process under <paramref name="folder"/> runs: the test's copy of host/,
+        /// shared by the folders beside it, with the test's config as its data file.
+        /// </summary>
+        public static string Build(string folder)
+        {
+            string host = Path.Combine(Path.GetDirectoryName(folder), "host");
+            if (Directory.Exists(host)) return host;
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories)
+                .Where(f => !Path.GetFileName(f).StartsWith("Zalratix.Tests") && !f.Contains("xunit") && !f.Contains("TestPlatform")))
+            {
+                string copy = Path.Combine(host, Path.GetRelativePath(AppContext.BaseDirectory, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+
+            File.WriteAllText(Path.Combine(host, "Resources", GameConfigProvider.ResourcePath + ".json"), JsonUtility.ToJson(GameConfigProvider.Current));
+            return host;
         }
 
         /// <summary>Everything it has printed so far.</summary>

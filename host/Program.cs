@@ -1,3 +1,4 @@
+// The start: stands in for Unity's player, which loads the game's scene and runs its frames.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;

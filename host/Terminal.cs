@@ -1,3 +1,4 @@
+// Stands in for a player's keyboard, mouse and screen: typed lines in, the HUD's text out.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

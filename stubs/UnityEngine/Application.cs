@@ -61,9 +61,9 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1280;
+        public static int width => 1280;
 
-        public static int height { get; set; } = 720;
+        public static int height => 720;
 
         public static bool fullScreen => false;
     }

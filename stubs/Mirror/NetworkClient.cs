@@ -140,9 +140,7 @@ namespace Mirror
                 }
 
                 identity.StopClient();
-                bool sceneObject = identity.sceneId != 0;
-                identity.ResetState();
-                if (!sceneObject) UnityEngine.Object.Destroy(identity.gameObject);
+                identity.Release();
             }
 
             spawned.Clear();

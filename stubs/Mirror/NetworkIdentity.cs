@@ -93,6 +93,14 @@ namespace Mirror
             Each(b => b.OnStopClient());
         }
 
+        /// <summary>Unspawned when the network stops: a scene object stays, a prefab's instance goes.</summary>
+        internal void Release()
+        {
+            bool sceneObject = sceneId != 0;
+            ResetState();
+            if (!sceneObject) Destroy(gameObject);
+        }
+
         /// <summary>Back to an unspawned object, as it was before the network saw it.</summary>
         internal void ResetState()
         {

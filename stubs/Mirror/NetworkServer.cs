@@ -61,9 +61,7 @@ namespace Mirror
                 if (identity == null) continue;
                 NetworkClient.HostUnspawn(identity);
                 identity.StopServer();
-                bool sceneObject = identity.sceneId != 0;
-                identity.ResetState();
-                if (!sceneObject) UnityEngine.Object.Destroy(identity.gameObject);
+                identity.Release();
             }
 
             spawned.Clear();

@@ -316,17 +316,19 @@ namespace Zalratix.Net
         private bool TryFindDiggable(Vector3 eye, Vector3 direction, out Vector3Int voxel, out VoxelType type)
         {
             type = VoxelType.Empty;
-            return TryPickTerrain(new Ray(eye, direction), out voxel, out _)
+            return TryPickTerrain(new Ray(eye, direction), _settings.DigReach, out voxel, out _)
                 && _world.World.TryGetLoadedVoxel(voxel.x, voxel.y, voxel.z, out type);
         }
 
         /// <summary>
         /// Walks along the ray in half-voxel steps up to
-        /// <see cref="_digReach"/> metres. The first loaded, non-air voxel
-        /// ends the walk: it is picked if it is terrain or a resource node,
+        /// <see cref="_digReach"/> metres, or <paramref name="reach"/> where given. The first
+        /// loaded, non-air voxel ends the walk: it is picked if it is terrain or a resource node,
         /// otherwise nothing is picked.
         /// </summary>
-        public bool TryPickTerrain(Ray ray, out Vector3Int voxel, out Vector3 centre)
+        public bool TryPickTerrain(Ray ray, out Vector3Int voxel, out Vector3 centre) => TryPickTerrain(ray, _digReach, out voxel, out centre);
+
+        private bool TryPickTerrain(Ray ray, float reach, out Vector3Int voxel, out Vector3 centre)
         {
             voxel = Vector3Int.zero;
             centre = Vector3.zero;
@@ -340,7 +342,7 @@ namespace Zalratix.Net
             // An impossible x coordinate, so the first sample never matches it.
             Vector3Int last = new Vector3Int(int.MinValue, 0, 0);
 
-            for (float distance = 0f; distance <= _digReach; distance += step)
+            for (float distance = 0f; distance <= reach; distance += step)
             {
                 Vector3Int here = _world.WorldToVoxel(ray.origin + direction * distance);
                 // Consecutive samples in the same voxel are looked up only once.

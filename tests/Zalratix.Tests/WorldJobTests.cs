@@ -19,6 +19,11 @@ namespace Zalratix.Tests
             Frames(120);
             VoxelWorld world = Scene.World.World;
 
+            // Facing south 9° down, the ray meets the ground 10 m off, past DigReach.
+            int untouched = world.Diff.Count;
+            Play("look 1500 -75", "wait 2", "press f", "wait 2");
+            Assert.Equal(untouched, world.Diff.Count);
+
             Play("look 0 -800", "wait 2", "press f", "wait 2");
             Assert.Equal(VoxelType.Empty, world.SampleVoxel(32, 44, 32));
             Assert.Equal(1, Inventory.Pack.CountOf(Building));
@@ -27,8 +32,9 @@ namespace Zalratix.Tests
             Play("press f", "wait 2");
             Assert.Equal(10, Inventory.Pack.CountOf(VoxelMining.CraftingResourceId));
 
-            // The look stops a degree short of straight down, so the shaft is two voxels wide.
-            for (int y = 42; y > 0; y--) for (int z = 32; z <= 33; z++) Scene.World.SetVoxel(new Vector3Int(32, y, z), VoxelType.Empty);
+            // The plot holds the raider 40 m above the bedrock, so the reach is set to meet it down a shaft.
+            JsonUtility.FromJsonOverwrite("{\"_digReach\": 60}", Config.GameConfigProvider.Current.World);
+            for (int y = 42; y > 0; y--) for (int z = 31; z <= 32; z++) Scene.World.SetVoxel(new Vector3Int(32, y, z), VoxelType.Empty);
             int changes = world.Diff.Count;
             Play("press f", "wait 2");
             Assert.Contains("That is the bedrock. Nothing gets through it.", Hud);

@@ -342,7 +342,6 @@ namespace Zalratix.Net
             {
                 _loadout.PruneHotbar();
                 ServerPushInventory();
-                ServerSaveLoadout();
             }
             return moved;
         }
@@ -453,12 +452,13 @@ namespace Zalratix.Net
         }
 
         /// <summary>
-        /// Sends the whole loadout to the owning client, whose HUD draws from it. Call after
-        /// every change; each Server* method here that changes something already does.
+        /// Saves the loadout and sends it whole to the owning client, whose HUD draws from it. Call
+        /// after every change; each Server* method here that changes something already does.
         /// </summary>
         [Server]
         public void ServerPushInventory()
         {
+            ServerSaveLoadout();
             // On a host the owner's object is this one, so its HUD already reads the real loadout.
             if (connectionToClient == null || isLocalPlayer) return;
             var data = new LoadoutData { OwnerName = _ownerId ?? string.Empty };

@@ -76,6 +76,7 @@ namespace Zalratix.Tests
             Play("press b", "wait 2", "click Sword", "wait 2");
             Assert.Contains("Made Sword for 30 crafting resource.", Hud);
             Assert.Equal(170, chest.ServerContents.CountOf("resource_crafting"));
+            Assert.Contains(LoadoutStore.Load(Session.PlayerIdentity.Id).Carried, i => i.DefinitionId == "sword");
             Play("click 100 100", "wait 40", "click Sword (", "wait 2");   // a swing wears it, then repair
             Assert.Contains("Repaired Sword for 1 crafting resource.", Hud);
             Assert.Equal(40, Carried(inventory, "sword").UsesRemaining);

@@ -66,6 +66,7 @@ namespace Zalratix.BuildMode
             PlayerModeState.Reset();
 
             _settings = GameConfigProvider.Current.Build;
+            _ownBaseName = _baseName;
 
             if (_plot == null)
             {
@@ -132,6 +133,18 @@ namespace Zalratix.BuildMode
 
         private void Start()
         {
+            LoadOwnBase();
+
+            // Runs even when nothing loaded, so the scene and the derived systems start in step
+            // with the plan. Loading may not raise Changed.
+            HandlePlanChanged();
+            // The game always starts in fighting mode; this also locks the cursor and hides the
+            // designer camera.
+            SetBuildMode(false);
+        }
+
+        private void LoadOwnBase()
+        {
             // The local save comes first. The shipped base is used only when loading is disabled
             // or the save fails to load.
             if (_loadOnStart && BasePlanStore.LoadInto(_baseName, _plan))
@@ -144,13 +157,6 @@ namespace Zalratix.BuildMode
                 Debug.Log("[Zalratix] Started from the shipped base "
                     + $"({_plan.Count} piece(s), {_plan.LinkCount} wire(s)).");
             }
-
-            // Runs even when nothing loaded, so the scene and the derived systems start in step
-            // with the plan. Loading may not raise Changed.
-            HandlePlanChanged();
-            // The game always starts in fighting mode; this also locks the cursor and hides the
-            // designer camera.
-            SetBuildMode(false);
         }
 
         private void Update()
@@ -208,6 +214,9 @@ namespace Zalratix.BuildMode
 
         private string _boundPlan;
 
+        /// <summary>The name this controller's own base is saved under, before any claim renames it.</summary>
+        private string _ownBaseName;
+
         /// <summary>
         /// Re-targets the piece tools at a claim before build mode opens: the base is
         /// assembled at the claim's volume and seeded from the claim's stored plan.
@@ -247,6 +256,29 @@ namespace Zalratix.BuildMode
             }
 
             // Assemble the claim's pieces and rebuild whatever derives from them.
+            HandlePlanChanged();
+        }
+
+        /// <summary>
+        /// Re-targets the piece tools at this controller's own base after a claim: its own name, on
+        /// the plot, with no budget, loaded as on start. Ignored while build mode is open or when
+        /// no claim is bound.
+        /// </summary>
+        public void BindToOwnBase()
+        {
+            if (IsBuilding || ClaimId == 0)
+            {
+                return;
+            }
+
+            ClaimId = 0;
+            _baseName = _ownBaseName;
+            _buildRoot.position = _plot != null ? _plot.transform.position : transform.position;
+            _assembler?.Initialise(_registry, _grid, _buildRoot);
+            _links?.Initialise(_assembler);
+            _plan.Clear();
+            _plan.Resources = UnlimitedResources.Instance;
+            LoadOwnBase();
             HandlePlanChanged();
         }
 

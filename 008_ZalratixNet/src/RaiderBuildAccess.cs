@@ -89,8 +89,9 @@ namespace Zalratix.Net
                 // Zero means no claim is being edited, so leaving table mode skips the release in
                 // HandleBuildModeChanged.
                 _editingClaim = 0;
-                // No terrain editing at the table.
+                // No terrain editing at the table, which edits its own base again after a claim.
                 _buildMode.Terrain = null;
+                _buildMode.BindToOwnBase();
                 _buildMode.Enter();
                 return;
             }

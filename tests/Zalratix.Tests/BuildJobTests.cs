@@ -86,6 +86,13 @@ namespace Zalratix.Tests
             // Back in, what the chest already paid for still counts: nothing is dropped.
             Play("press t", "wait 2");
             Assert.Contains("Cost 6 / 12 building resource   (2 pieces, 1 wires)", Hud);
+
+            // The architect's table edits its own base again.
+            LocalRaider.ServerTeleport(Find<ArchitectTable>().transform.position + new Vector3(1.5f, 0f, 0f));
+            Play("press esc", "wait 5", "press t", "wait 2");
+            Assert.Contains("BUILD MODE - MyBase", Hud);
+            Play("press tab", "wait 2");
+            Assert.True(File.Exists(Path.Combine(Folder, "Bases", "MyBase.json")));
         }
 
         [Fact]

@@ -35,9 +35,10 @@ namespace Zalratix.Tests
         /// <summary>Digs <paramref name="voxels"/> of building resource into the pack, looking down.</summary>
         protected void DigIntoPack(int voxels)
         {
-            Play("look 0 -300", "wait 2");
-            for (int i = 0; i < voxels; i++) Play("press f", "wait 2");
-            Play("look 0 300", "wait 2");
+            // The reach ends a few voxels down each way, so the raider turns a quarter after each dig.
+            Play("look 0 -500", "wait 2");
+            for (int i = 0; i < voxels; i++) Play("press f", "wait 2", "look 750 0");
+            Play($"look {-750 * voxels} 500", "wait 2");
         }
 
         /// <summary>

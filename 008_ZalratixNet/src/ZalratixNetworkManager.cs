@@ -68,6 +68,7 @@ namespace Zalratix.Net
             _spawnedCount = 0;
 
             ServerRunningChanged?.Invoke(true);
+            DiagnosticsBootstrap.Instance?.NoteStarted();
         }
 
         public override void OnStopServer()
@@ -82,6 +83,7 @@ namespace Zalratix.Net
             base.OnClientConnect();
 
             ClientConnectedChanged?.Invoke(true);
+            DiagnosticsBootstrap.Instance?.NoteStarted();
         }
 
         public override void OnClientDisconnect()

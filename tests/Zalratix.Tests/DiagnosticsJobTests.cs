@@ -43,6 +43,7 @@ namespace Zalratix.Tests
             string[] lines = ServerLog();
             Assert.Contains("role=server", lines[0]);
             Assert.Contains("ev=process.started mode=server", lines[0]);
+            Assert.Contains(lines, l => l.Contains("ev=session.ready"));
             Assert.Contains(lines, l => l.Contains("ev=world.saved"));
             Assert.EndsWith("ev=process.stopping", lines[^1]);
         }

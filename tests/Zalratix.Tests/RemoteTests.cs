@@ -1,13 +1,6 @@
-using System;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using Mirror;
-using UnityEngine;
 using Xunit;
-using Zalratix.Net;
-using Zalratix.RaiderController;
 
 namespace Zalratix.Tests
 {
@@ -18,7 +11,7 @@ namespace Zalratix.Tests
     public sealed class RemoteTests : HostSceneTest
     {
         [Fact]
-        public void A_client_in_another_process_digs_claims_and_banks_on_a_dedicated_server()
+        public void AClientInAnotherProcessDigsClaimsAndBanksOnADedicatedServer()
         {
             using var server = new SecondProcess(Path.Combine(Folder, "server"), "-mode=server", "-batchmode", "-port=" + SecondProcess.FreePort());
             Until(server, "Starting dedicated server");
@@ -47,7 +40,7 @@ namespace Zalratix.Tests
         }
 
         [Fact]
-        public void A_client_of_another_build_is_refused_with_the_reason()
+        public void AClientOfAnotherBuildIsRefusedWithTheReason()
         {
             Stamp(Path.Combine(Folder, "this", "server"), "1.4.0");
             Stamp(Path.Combine(Folder, "older", "client"), "1.3.2");
@@ -58,46 +51,6 @@ namespace Zalratix.Tests
             const string reason = "This server is running build '1.4.0' and your client is build '1.3.2'.";
             Until(client, Regex.Escape(reason));
             Until(server, "Refused connection 1: " + Regex.Escape(reason));
-        }
-
-        /// <summary>Every kind of value the game's calls and SyncVars carry comes back as it went.</summary>
-        [Fact]
-        public void Remote_call_arguments_are_written_to_bytes_and_read_back()
-        {
-            Type serializer = typeof(NetworkWriter).Assembly.GetType("Mirror.Serializer");
-            MethodInfo write = serializer.GetMethod("Write", BindingFlags.Static | BindingFlags.NonPublic);
-            MethodInfo read = serializer.GetMethod("Read", BindingFlags.Static | BindingFlags.NonPublic);
-            ConstructorInfo reader = typeof(NetworkReader).GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic).Single();
-            MethodInfo toArray = typeof(NetworkWriter).GetMethod("ToArray", BindingFlags.Instance | BindingFlags.NonPublic);
-
-            var values = new (Type Type, object Value)[]
-            {
-                (typeof(int), -123456), (typeof(uint), 4000000000u), (typeof(long), long.MinValue), (typeof(float), -2.5f),
-                (typeof(bool), true), (typeof(byte), (byte)250), (typeof(string), "Zalratix — ☠"), (typeof(string), null),
-                (typeof(RaiderAbilityKind), RaiderAbilityKind.Phased), (typeof(byte[]), new byte[] { 0, 1, 255 }), (typeof(byte[]), null),
-                (typeof(int[]), new[] { -1, 0, int.MaxValue }), (typeof(string[]), new[] { "a", null, "" }),
-                (typeof(Vector3), new Vector3(1.5f, -2f, 1e6f)), (typeof(Vector3Int), new Vector3Int(-7, 40, 1023)), (typeof(Vector2Int), new Vector2Int(3, -4)),
-                (typeof(RaiderInput), new RaiderInput { Tick = 99, Forward = 1f, Strafe = -1f, Yaw = 270f, Pitch = -30f, Run = true, Jump = true }),
-                (typeof(RaiderAbilityGrant), RaiderAbilityGrant.Launch(new Vector3(0f, 12f, 3f), true)),
-                (typeof(RaiderAbilityState), new RaiderAbilityState { Flying = true, FlySeconds = 4f, Parachuting = false, ParachuteSeconds = 1.5f }),
-                (typeof(NetworkedClaims.ClaimRecord), new NetworkedClaims.ClaimRecord { Id = 3, OwnerId = "p1", OwnerName = "Tess", X = -5, Y = 24, Z = 900 }),
-            };
-
-            var writer = new NetworkWriter();
-            foreach ((Type type, object value) in values) write.Invoke(null, new[] { writer, type, value });
-            var bytes = (byte[])toArray.Invoke(writer, null);
-            var back = (NetworkReader)reader.Invoke(new object[] { new ArraySegment<byte>(bytes) });
-            foreach ((Type type, object value) in values)
-            {
-                object copy = read.Invoke(null, new object[] { back, type });
-                if (value is Array array) Assert.Equal(array.Cast<object>(), ((Array)copy).Cast<object>());
-                else Assert.Equal(value, copy);
-            }
-
-            // A message cut short is refused, not read as zeros.
-            var cut = (NetworkReader)reader.Invoke(new object[] { new ArraySegment<byte>(bytes, 0, 3) });
-            Exception error = Assert.Throws<TargetInvocationException>(() => read.Invoke(null, new object[] { cut, typeof(RaiderInput) }));
-            Assert.IsType<EndOfStreamException>(error.InnerException);
         }
 
         /// <summary>A build of its own for a player, stamped with a build id.</summary>

@@ -232,22 +232,13 @@ namespace Zalratix.BuildMode
                 return;
             }
 
-            ClaimId = claimId;
-            // A claim has its own storage, keyed by id.
-            _baseName = $"claim-{claimId}";
-            // Moving the root moves every assembled piece, because the assembler builds under it.
-            _buildRoot.position = volumeOriginWorld;
             // The bounds are centred half the grid's size past the origin, so they cover the whole
             // grid. A 16-cell axis with 1-unit cells starting at 0 spans 0 to 16, centred at 8.
             _claimBounds = new Bounds(
                 volumeOriginWorld + (Vector3)_grid.SizeInCells * (_grid.CellSize * 0.5f),
                 (Vector3)_grid.SizeInCells * _grid.CellSize);
-            _assembler?.Initialise(_registry, _grid, _buildRoot);
-            _links?.Initialise(_assembler);
-            // Cleared before the new ledger and plan are applied, so no pieces from the previous
-            // base carry over into the claim.
-            _plan.Clear();
-            _plan.Resources = resources ?? UnlimitedResources.Instance;
+            // A claim has its own storage, keyed by id.
+            Retarget(claimId, $"claim-{claimId}", volumeOriginWorld, resources);
             _boundPlan = startingPlan;
             if (!string.IsNullOrWhiteSpace(startingPlan) && BasePlanStore.LoadFromJson(startingPlan, _plan))
             {
@@ -271,15 +262,25 @@ namespace Zalratix.BuildMode
                 return;
             }
 
-            ClaimId = 0;
-            _baseName = _ownBaseName;
-            _buildRoot.position = _plot != null ? _plot.transform.position : transform.position;
-            _assembler?.Initialise(_registry, _grid, _buildRoot);
-            _links?.Initialise(_assembler);
-            _plan.Clear();
-            _plan.Resources = UnlimitedResources.Instance;
+            Retarget(0, _ownBaseName, _plot != null ? _plot.transform.position : transform.position, null);
             LoadOwnBase();
             HandlePlanChanged();
+        }
+
+        /// <summary>Points the piece tools at a base: its id, save name, origin and ledger, with an
+        /// empty plan for the caller to load.</summary>
+        private void Retarget(int claimId, string baseName, Vector3 origin, IBuildResourceLedger resources)
+        {
+            ClaimId = claimId;
+            _baseName = baseName;
+            // Moving the root moves every assembled piece, because the assembler builds under it.
+            _buildRoot.position = origin;
+            _assembler?.Initialise(_registry, _grid, _buildRoot);
+            _links?.Initialise(_assembler);
+            // Cleared before the new ledger and plan are applied, so no pieces from the previous
+            // base carry over into the next.
+            _plan.Clear();
+            _plan.Resources = resources ?? UnlimitedResources.Instance;
         }
 
         /// <summary>Explicit entry into build mode. Idempotent.</summary>

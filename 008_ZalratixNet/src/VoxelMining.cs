@@ -322,12 +322,14 @@ namespace Zalratix.Net
 
         /// <summary>
         /// Walks along the ray in half-voxel steps up to
-        /// <see cref="_digReach"/> metres, or <paramref name="reach"/> where given. The first
-        /// loaded, non-air voxel ends the walk: it is picked if it is terrain or a resource node,
+        /// <see cref="_digReach"/> metres. The first loaded, non-air voxel
+        /// ends the walk: it is picked if it is terrain or a resource node,
         /// otherwise nothing is picked.
         /// </summary>
-        public bool TryPickTerrain(Ray ray, out Vector3Int voxel, out Vector3 centre) => TryPickTerrain(ray, _digReach, out voxel, out centre);
+        public bool TryPickTerrain(Ray ray, out Vector3Int voxel, out Vector3 centre) =>
+            TryPickTerrain(ray, _digReach, out voxel, out centre);
 
+        /// <summary>As the public <c>TryPickTerrain</c>, up to <paramref name="reach"/> metres.</summary>
         private bool TryPickTerrain(Ray ray, float reach, out Vector3Int voxel, out Vector3 centre)
         {
             voxel = Vector3Int.zero;

@@ -144,23 +144,32 @@ namespace Mirror
         public override string ServerGetClientAddress(int connectionId) =>
             _peersById.TryGetValue(connectionId, out Peer peer) ? AddressOf(peer.EndPoint) : string.Empty;
 
+        private static EndPoint AnyFrom(Socket socket) =>
+            new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+
+        /// <summary>The next datagram waiting on the socket, read into _receive; false when none waits or the read fails.</summary>
+        private bool TryReceive(Socket socket, ref EndPoint from, out int length)
+        {
+            length = 0;
+            if (socket == null || socket.Available <= 0) return false;
+            try
+            {
+                length = socket.ReceiveFrom(_receive, ref from);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public override void ServerEarlyUpdate()
         {
             if (_server == null) return;
             _lastPump = Now;
-            EndPoint from = new IPEndPoint(_server.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-            while (_server != null && _server.Available > 0)
+            EndPoint from = AnyFrom(_server);
+            while (TryReceive(_server, ref from, out int length))
             {
-                int length;
-                try
-                {
-                    length = _server.ReceiveFrom(_receive, ref from);
-                }
-                catch (SocketException)
-                {
-                    break;
-                }
-
                 if (length < 1) continue;
                 _peers.TryGetValue(from, out Peer peer);
                 if (_receive[0] == Connect && length >= 5)
@@ -327,19 +336,9 @@ namespace Mirror
                 }
             }
 
-            EndPoint from = new IPEndPoint(_client.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-            while (_client != null && _client.Available > 0)
+            EndPoint from = AnyFrom(_client);
+            while (TryReceive(_client, ref from, out int length))
             {
-                int length;
-                try
-                {
-                    length = _client.ReceiveFrom(_receive, ref from);
-                }
-                catch (SocketException)
-                {
-                    break;
-                }
-
                 if (length < 1 || !from.Equals(_link.EndPoint)) continue;
                 _link.LastReceived = Now;
                 byte type = _receive[0];

@@ -151,7 +151,7 @@ namespace Zalratix.World
 
         /// <summary>
         /// Opens a world by name: its store if it has one, else its legacy file, else a
-        /// fresh world waiting to be saved.
+        /// fresh world waiting to be saved.  A store whose header cannot be read is refused.
         /// </summary>
         public static Opened Open(string worldName, Zalratix.Config.WorldSettings settings, int seedOverride = 0)
         {
@@ -164,6 +164,13 @@ namespace Zalratix.World
             string directory = DirectoryFor(worldName);
             WorldSaveData header = ReadHeader(worldName);
             List<WorldSaveData> migratedChanges = null;
+
+            // A header that is there but unreadable or newer is refused, not taken for a new world
+            // whose first save would overwrite it.
+            if (header == null && File.Exists(HeaderPathFor(worldName)))
+            {
+                throw new InvalidDataException($"World '{worldName}' has a header this build cannot read.");
+            }
 
             // A readable header wins; the legacy file is only looked at when there is none.
             if (header == null)

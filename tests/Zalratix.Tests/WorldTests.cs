@@ -32,6 +32,11 @@ namespace Zalratix.Tests
             // The resident path (generate, then history, then diff) agrees with sampling.
             reopened.World.EnsureResident(reopened.World.ChunkOf(x, top, z));
             Assert.Equal(VoxelType.Empty, reopened.World.GetVoxel(x, top, z));
+
+            // A header written by a newer build is refused, not taken for a new world.
+            string header = WorldPersistence.HeaderPathFor("w");
+            File.WriteAllText(header, File.ReadAllText(header).Replace("\"FormatVersion\":2", "\"FormatVersion\":3"));
+            Assert.Throws<InvalidDataException>(() => WorldPersistence.Open("w", settings));
         }
 
         [Fact]

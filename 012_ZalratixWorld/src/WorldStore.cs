@@ -250,15 +250,16 @@ namespace Zalratix.World
             }
 
             int appended = 0;
+            int written = 0;
             try
             {
-                // A failure in any chunk stops the loop; later chunks in the order are not written
-                // this time.
+                // A failure in any chunk stops the loop; it and later chunks in the order stay
+                // queued for the next flush.
                 System.IO.Directory.CreateDirectory(ChunkDirectory);
 
-                for (int i = 0; i < _flushOrder.Count; i++)
+                for (; written < _flushOrder.Count; written++)
                 {
-                    Vector3Int coord = _flushOrder[i];
+                    Vector3Int coord = _flushOrder[written];
                     if (!_chunks.TryGetValue(coord, out ChunkState state) || state.Pending.Count == 0)
                     {
                         continue;
@@ -270,20 +271,19 @@ namespace Zalratix.World
             catch (Exception exception)
             {
                 Debug.LogError($"[Zalratix] Could not write world chunks: {exception.Message}");
+                throw;
             }
             finally
             {
-                // Whatever happened, nothing stays queued.
-                foreach (Vector3Int coord in _flushOrder)
+                // Only the chunks written leave the queue.
+                for (int i = 0; i < written; i++)
                 {
-                    // Pending is cleared even when writing failed, so those changes are not
-                    // retried; they remain in the diff's current values only.
-                    if (_chunks.TryGetValue(coord, out ChunkState state))
+                    if (_chunks.TryGetValue(_flushOrder[i], out ChunkState state))
                     {
                         state.Pending.Clear();
                     }
                 }
-                _flushOrder.Clear();
+                _flushOrder.RemoveRange(0, written);
             }
 
             // Counts records handed to chunk writes, including out-of-chunk records that were

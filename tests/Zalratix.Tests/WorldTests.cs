@@ -19,6 +19,11 @@ namespace Zalratix.Tests
 
             world.CurrentTick = 7;
             Assert.True(world.SetVoxel(x, top, z, VoxelType.Empty));
+            // A chunk that cannot be written fails the save and keeps its change for the next one.
+            string chunkFile = ((WorldStore)world.History).PathOf(world.ChunkOf(x, top, z));
+            Directory.CreateDirectory(chunkFile);
+            Assert.Null(WorldPersistence.Save("w", world, 3.5));
+            Directory.Delete(chunkFile);
             Assert.NotNull(WorldPersistence.Save("w", world, 3.5));
 
             var reopened = WorldPersistence.Open("w", settings);

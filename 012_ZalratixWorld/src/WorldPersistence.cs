@@ -459,7 +459,8 @@ namespace Zalratix.World
             {
                 name = name.Replace(invalid, '_');
             }
-            return name;
+            // A name of dots alone ("." or "..") would be the folder or its parent, so its dots go too.
+            return name.Trim('.').Length == 0 ? name.Replace('.', '_') : name;
         }
 
         /// <summary>The result of opening or creating a world.</summary>

@@ -159,7 +159,7 @@ namespace Zalratix.World
 
                 // Writing past the end is the dangerous failure here, so the bound has to hold across runs,
                 // not just within one.
-                if (type < 0 || type >= 8 || count <= 0 || filled + count > into.Length) return false;
+                if (type < 0 || type >= 8 || count <= 0 || count > into.Length - filled) return false;
 
                 var voxelType = (VoxelType)type;
                 for (int i = 0; i < count; i++) into[filled + i] = voxelType;

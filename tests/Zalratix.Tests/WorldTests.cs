@@ -94,10 +94,11 @@ namespace Zalratix.Tests
             string text = ChunkLogCodec.EncodeSnapshot(4, snapshot)
                 + ChunkLogCodec.EncodeRecord(5, 0, VoxelType.Grass)
                 + "garbage\n" + "6 8 1\n" + "6 1 9\n" + "S 7 1*4\n"   // bad line, index, type, short snapshot
+                + "S 7 1*4.1*2147483647\n"                               // a run count past the end
                 + "8 7 1\r\n" + "9 6 1";                                // CRLF is fine, the tail is unterminated
 
             ChunkLog log = ChunkLogCodec.Decode(text, 8);
-            Assert.Equal(4, log.MalformedLines);
+            Assert.Equal(5, log.MalformedLines);
             Assert.True(log.TruncatedTail);
             Assert.Equal(1, log.SnapshotCount);
             Assert.Equal(2, log.RecordCount);

@@ -13,8 +13,8 @@ namespace Zalratix.World
     public sealed class ChunkMeshData
     {
         /// <summary>
-        /// This slot is shared with the sub-mesh of type 8, and only grass faces that are not on
-        /// top go into it.
+        /// The slot after the last type's (Soil's) sub-mesh; only grass faces that are not on top
+        /// go into it.
         /// </summary>
         public const int GrassSideSubMesh = 7;
         public const int SubMeshCount = 8;

@@ -106,6 +106,12 @@ namespace Zalratix.World
             RebuildDirtyChunks();
         }
 
+        void OnDestroy()
+        {
+            // Meshes made at runtime outlive their objects, so each chunk's goes with the plot.
+            foreach (ChunkView view in _views.Values) view.DestroyMesh();
+        }
+
         /// <summary>Edits one voxel (used by the dev destruction helpers). Re-meshing
         /// happens via the dirty-chunk path, like a replicated edit would trigger.</summary>
         public bool SetVoxel(Vector3Int voxel, VoxelType type)
@@ -245,6 +251,8 @@ namespace Zalratix.World
                 if (!data.IsEmpty)
                     _collider.sharedMesh = _mesh;
             }
+
+            public void DestroyMesh() => Destroy(_mesh);
         }
     }
 }

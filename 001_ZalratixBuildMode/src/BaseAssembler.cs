@@ -219,8 +219,6 @@ namespace Zalratix.BuildMode
                 return;
             }
 
-            // Setting is not compared, so a setting-only change keeps the old body and its applied
-            // setting; only the stored component updates on a later move.
             if (Matches(existing.Component, component))
             {
                 return;
@@ -237,12 +235,17 @@ namespace Zalratix.BuildMode
 
             ComponentDefinition definition = _registry.Find(component.ComponentId);
             // A piece with no body, or whose definition has since disappeared, just records the
-            // new data without moving anything.
+            // new data without moving anything. A moved or re-set body takes the new setting too.
             if (definition != null && existing.Object != null)
             {
                 PoseOf(component, definition, out Vector3 position, out Quaternion rotation);
                 existing.Object.transform.SetPositionAndRotation(position, rotation);
                 existing.Object.name = NameFor(definition, component);
+                if (definition.HasSetting)
+                {
+                    existing.Object.GetComponentInChildren<IConfigurablePiece>(true)
+                            ?.SetSetting(definition.ResolveSetting(component.Setting));
+                }
             }
 
             existing.Component = component;
@@ -353,7 +356,8 @@ namespace Zalratix.BuildMode
         {
             return a.ComponentId == b.ComponentId &&
                    a.Cell == b.Cell &&
-                   a.QuarterTurns == b.QuarterTurns;
+                   a.QuarterTurns == b.QuarterTurns &&
+                   a.Setting == b.Setting;
         }
 
         private struct Live

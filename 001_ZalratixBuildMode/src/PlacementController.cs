@@ -937,6 +937,11 @@ namespace Zalratix.BuildMode
                     BuildHud.ShowMessage(Explain(LastResult,
                         _registry.Find(held.ComponentId)));
                 }
+
+                // The cursor cell is held as it is, so a drag in progress leaves the nudged piece
+                // where it is until the mouse moves on.
+                _manualCell = _targetCell;
+                _hasManualCell = _hasTarget;
                 return;
             }
 

@@ -69,7 +69,7 @@ namespace Zalratix.BuildMode
             if (mouse != null)
             {
                 Orbit(mouse);
-                Zoom(mouse, delta);
+                Zoom(mouse);
             }
 
             ApplyTransform();
@@ -139,7 +139,7 @@ namespace Zalratix.BuildMode
             _pitch = Mathf.Clamp(_pitch - delta.y, Settings.CameraMinPitch, Settings.CameraMaxPitch);
         }
 
-        private void Zoom(Mouse mouse, float delta)
+        private void Zoom(Mouse mouse)
         {
             float scroll = mouse.scroll.ReadValue().y;
             if (Mathf.Approximately(scroll, 0f))
@@ -147,9 +147,9 @@ namespace Zalratix.BuildMode
                 return;
             }
 
-            // Only the scroll sign counts, so every wheel notch zooms by the same step whatever
-            // its raw magnitude.
-            _distance = Mathf.Clamp(_distance - Mathf.Sign(scroll) * Settings.CameraZoomSpeed * delta * 10f,
+            // Only the scroll sign counts, and not the frame time, so every wheel notch zooms by
+            // the same step (what it took at 60 frames a second) whatever its raw magnitude.
+            _distance = Mathf.Clamp(_distance - Mathf.Sign(scroll) * Settings.CameraZoomSpeed * (10f / 60f),
                 Settings.CameraMinDistance, Settings.CameraMaxDistance);
         }
 

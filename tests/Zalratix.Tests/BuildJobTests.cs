@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using Zalratix.BuildMode;
@@ -30,10 +31,14 @@ namespace Zalratix.Tests
 
             Play("press v", "wait 2", $"click {At(42f, 45.6f, 33f)}", "wait 2", "press ]", "wait 2");
             Assert.Contains("Switch: Hold 3s", Hud);
+            // The standing switch takes the new hold too.
+            LogicSwitch lever = Controller.Assembler.ObjectForId(Controller.Plan.IdAt(0)).GetComponent<LogicSwitch>();
+            Assert.Equal(3f, (float)typeof(LogicSwitch).GetField("_holdSeconds", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(lever));
             Play("press right", "wait 2", "press pageup", "wait 2");
             Assert.Equal(new Vector3Int(34, 2, 24), CellOf("switch"));
-            Play($"point {At(43f, 46.6f, 33f)}", "down mouse", "wait 20", $"point {At(47f, 45f, 30f)}", "wait 5", "up mouse", "wait 2");
-            Assert.Equal(new Vector3Int(39, 1, 21), CellOf("switch"));
+            // A nudge while dragging holds until the mouse moves on.
+            Play($"point {At(43f, 46.6f, 33f)}", "down mouse", "wait 20", $"point {At(47f, 45f, 30f)}", "wait 5", "press right", "wait 2", "up mouse", "wait 2");
+            Assert.Equal(new Vector3Int(40, 1, 21), CellOf("switch"));
             Play("press delete", "wait 2");
             Assert.DoesNotContain(Controller.Plan.Components, c => c.ComponentId == "switch");
 
@@ -43,6 +48,10 @@ namespace Zalratix.Tests
             Play("press w 30", "wait 30", "scroll 1", "wait 2");
             Assert.True(camera.Focus.x > focus.x && camera.Focus.z > focus.z);
             Assert.True(Vector3.Distance(camera.transform.position, camera.Focus) < Vector3.Distance(position, focus));
+            // A notch out at 240 frames a second undoes that notch in at 60.
+            Terminal.Run("scroll -1");
+            for (int i = 0; i < 2; i++) PlayerLoop.Frame(1f / 240f);
+            Assert.Equal(Vector3.Distance(position, focus), Vector3.Distance(camera.transform.position, camera.Focus), 3);
             Play("down rmouse", "look 100 0", "wait 2", "up rmouse");
             Assert.Equal(70f, camera.transform.eulerAngles.y, 1);
 

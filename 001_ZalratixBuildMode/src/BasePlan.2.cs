@@ -34,7 +34,7 @@ namespace Zalratix.BuildMode
         /// <summary> Wires between pieces, as ids. Empty while no port is wired. </summary>
         private readonly List<PlanLink> _links = new List<PlanLink>();
 
-        /// <summary> Id issuer — monotonic, never reused within a plan's lifetime. </summary>
+        /// <summary> Id issuer — monotonic, never reused between loads; Load restarts it. </summary>
         private int _nextId = 1;
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Zalratix.BuildMode
         /// <summary> Stable id of the component at <paramref name="index"/>, or 0. </summary>
         public int IdAt(int index)
         {
-            // Ids start at 1 and are never reused, so 0 never names a component.
+            // Ids start at 1, so 0 never names a component.
             return (index >= 0 && index < _ids.Count) ? _ids[index] : 0;
         }
 
@@ -312,6 +312,9 @@ namespace Zalratix.BuildMode
                 _occupancy.Clear();
                 _indexById.Clear();
                 _links.Clear();
+                // Ids restart from 1, so a loaded plan's ids follow its saved order whatever plan
+                // it is loaded into: every peer that loads a base names its pieces alike.
+                _nextId = 1;
                 // The total restarts from 0, and each Place re-checks affordability cumulatively.
                 // A saved layout that costs more than Resources allows loses its later pieces.
                 TotalBuildCost = 0;

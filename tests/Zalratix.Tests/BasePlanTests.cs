@@ -40,6 +40,10 @@ namespace Zalratix.Tests
             Assert.Equal(("plate", 0, "and", 1), (loaded.DefinitionOfId(first.FromId).Id, first.FromPort,
                 loaded.DefinitionOfId(first.ToId).Id, first.ToPort));
             Assert.Equal(0, loaded.IndexAt(new Vector3Int(1, 0, 0)));   // the wall's second cell
+
+            // Loaded into a plan that has already issued ids, the pieces get the same ids.
+            Assert.True(BasePlanStore.LoadInto(name, plan));
+            Assert.Equal(Enumerable.Range(0, 4).Select(loaded.IdAt), Enumerable.Range(0, 4).Select(plan.IdAt));
         }
 
         [Fact]

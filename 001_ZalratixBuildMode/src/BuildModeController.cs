@@ -223,7 +223,7 @@ namespace Zalratix.BuildMode
         /// Ignored while build mode is open.
         /// </summary>
         /// <param name="startingPlan">The plan already stored for the claim; Revert
-        /// goes back to it.</param>
+        /// goes back to it until the next save.</param>
         public void BindToClaim(int claimId, Vector3 volumeOriginWorld, string startingPlan,
             IBuildResourceLedger resources)
         {
@@ -313,7 +313,9 @@ namespace Zalratix.BuildMode
             // falls through to a local file named after the claim.
             if (ClaimId != 0 && ClaimBaseSaveRequested != null)
             {
-                ClaimBaseSaveRequested(ClaimId, BasePlanStore.ToJson(_baseName, _plan));
+                // What is saved is what Revert goes back to.
+                _boundPlan = BasePlanStore.ToJson(_baseName, _plan);
+                ClaimBaseSaveRequested(ClaimId, _boundPlan);
                 BuildHud.ShowMessage(
                     $"Saving — {_plan.Count} piece(s), {_plan.LinkCount} wire(s), "
                     + $"{_plan.TotalBuildCost} building resource.");
@@ -331,7 +333,7 @@ namespace Zalratix.BuildMode
         public void Revert()
         {
             // A claim's base is its stored plan, not a slot on this disk — reverting
-            // one goes back to the plan it was bound with.
+            // one goes back to the plan it was bound with, or last saved.
             if (ClaimId != 0)
             {
                 // Clearing first means an empty or unreadable bound plan reverts to an empty base.

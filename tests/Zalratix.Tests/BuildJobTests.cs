@@ -81,6 +81,9 @@ namespace Zalratix.Tests
             Assert.Contains("Saving — 2 piece(s), 1 wire(s), 6 building resource.", Hud);
             Assert.Equal(6, Find<NetworkedChest>().BuildingResourceAvailable);
             Assert.Contains("\"ComponentId\": \"door\"", File.ReadAllText(Path.Combine(Folder, "Bases", "claim-1.json")));
+            // Revert goes back to that save, not to the empty base the chest was bound with.
+            Controller.Revert();
+            Assert.Equal(2, Controller.Plan.Count);
 
             int stash = Inventory.Stash.CountOf(VoxelMining.BuildingResourceId), changes = Scene.World.World.Diff.Count;
             Play("press x", "wait 2", $"click {At(40.5f, 45f, 40.5f)}", "wait 2");

@@ -105,6 +105,8 @@ namespace Zalratix.BuildMode
             {
                 if (_lines[i] != null)
                 {
+                    // Emptied as well, so SetVisible leaves an unused line hidden.
+                    _lines[i].positionCount = 0;
                     _lines[i].enabled = false;
                 }
             }

@@ -98,6 +98,12 @@ namespace Zalratix.Tests
             // Back in, what the chest already paid for still counts: nothing is dropped.
             Play("press t", "wait 2");
             Assert.Contains("Cost 6 / 12 building resource   (2 pieces, 1 wires)", Hud);
+            // The wire goes with its switch, and stays gone when the conduits are hidden and shown again.
+            Play("press v", "wait 2", $"click {At(34.5f, 45.6f, 34.5f)}", "wait 2", "press delete", "wait 2");
+            LinkVisualiser links = Find<LinkVisualiser>();
+            links.SetVisible(false);
+            links.SetVisible(true);
+            Assert.DoesNotContain(links.GetComponentsInChildren<LineRenderer>(), line => line.enabled);
 
             // The architect's table edits its own base again.
             LocalRaider.ServerTeleport(Find<ArchitectTable>().transform.position + new Vector3(1.5f, 0f, 0f));

@@ -83,6 +83,12 @@ namespace Zalratix.BuildMode
             _pixel.Apply();
         }
 
+        private void OnDisable()
+        {
+            // A HUD that no longer draws has no bar to block the pointer; OnGUI sets it again.
+            _barVisible = false;
+        }
+
         private void OnDestroy()
         {
             if (_pixel != null)

@@ -1044,7 +1044,7 @@ namespace Zalratix.BuildMode
             // The corner takes the anchor's y, so the first drag is always one layer thick,
             // whatever height the cursor crosses.
             Vector3Int corner = new Vector3Int(_targetCell.x, _fillAnchor.y, _targetCell.z);
-            _fillFootprint = CapBox(BoxBetween(_fillAnchor, corner), _settings.MaxFillCells);
+            _fillFootprint = CapBox(BoxBetween(_fillAnchor, corner), _settings.MaxFillCells, _fillAnchor);
             PendingFillCells = _fillFootprint.size.x * _fillFootprint.size.y * _fillFootprint.size.z;
             ShowFillGhost(_fillFootprint);
 
@@ -1068,7 +1068,7 @@ namespace Zalratix.BuildMode
             // Height is rebuilt from the footprint every frame, so moving the mouse back down
             // shrinks the prism again.
             prism.size = new Vector3Int(prism.size.x, HeightFromMouse(mouse), prism.size.z);
-            prism = CapBox(prism, _settings.MaxFillCells);
+            prism = CapBox(prism, _settings.MaxFillCells, _fillAnchor);
             PendingFillCells = prism.size.x * prism.size.y * prism.size.z;
             ShowFillGhost(prism);
 
@@ -1146,7 +1146,7 @@ namespace Zalratix.BuildMode
 
         // Trims a box down to at most `maxCells` without losing the side the player dragged
         // FROM. Shrinking from the face itself would move the anchor and make the ghost hop.
-        public static BoundsInt CapBox(BoundsInt box, int maxCells)
+        public static BoundsInt CapBox(BoundsInt box, int maxCells, Vector3Int anchor)
         {
             // A cap of zero or below is treated as one cell, so the loop can always end at a 1x1x1
             // box.
@@ -1179,9 +1179,12 @@ namespace Zalratix.BuildMode
                 }
             }
 
-            // Min is kept and only the size shrinks, so trimming always comes off the max side of
-            // each axis.
-            return new BoundsInt(box.min, size);
+            // Trimming comes off the side away from the anchor: where the anchor is on the max side
+            // of x or z, that side is kept; otherwise the min side is (a prism grows up from it).
+            Vector3Int min = box.min;
+            if (anchor.x == box.max.x - 1) min.x = box.max.x - size.x;
+            if (anchor.z == box.max.z - 1) min.z = box.max.z - size.z;
+            return new BoundsInt(min, size);
         }
 
         private static IEnumerable<Vector3Int> EnumerateBox(BoundsInt box)

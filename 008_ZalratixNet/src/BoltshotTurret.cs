@@ -90,10 +90,8 @@ namespace Zalratix.Net
         public void SetArmMode(TrapArmMode mode)
         {
             _armMode = mode;
-            _armed = TrapArmingRule.IsArmed(
-                mode,
-                RaidAlert.ExtractionStarted,
-                RaidAlert.LootLeaving);
+            // Resolved as a tick would, so coming online still flashes and rearms the cycle.
+            ServerTickArming(0f);
         }
 
         private void HandleTick()

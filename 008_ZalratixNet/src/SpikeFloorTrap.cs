@@ -118,7 +118,8 @@ namespace Zalratix.Net
         public void SetArmMode(TrapArmMode mode)
         {
             _armMode = mode;
-            this.Network_armed = TrapArmingRule.IsArmed(mode, RaidAlert.ExtractionStarted, RaidAlert.LootLeaving);
+            // Resolved as a tick would, so waking still flashes and rearms the cycle.
+            ServerTickArming(0.0f);
         }
 
         private void Awake()

@@ -57,6 +57,25 @@ namespace Zalratix.Tests
             Play("up e", "wait 120");
             Assert.Equal(owner, Health == struck);
             Assert.False(late.Network_armed);
+
+            // Set to arm at once, it wakes as on theft: flashing first.
+            late.SetArmMode(Traps.TrapArmMode.Always);
+            Assert.True(late.Network_armingFlash > 0f);
+        }
+
+        [Fact]
+        public void ATurretSetToArmWithARaiderInSightFlashesBeforeItsFirstShot()
+        {
+            Start();
+            Frames(120);
+            // A turret 6 m west of the spawn, asleep until extraction, then set to arm at once.
+            InstallBase("rival", new[] { ("bolt_turret", 10, 32, 0) });
+            Frames(30);
+            Piece<BoltshotTurret>().SetArmMode(Traps.TrapArmMode.Always);
+            Frames(60);
+            Assert.Equal(100f, Health);   // the arming flash, then the telegraph
+            Frames(60);
+            Assert.True(Health < 100f);
         }
 
         [Fact]

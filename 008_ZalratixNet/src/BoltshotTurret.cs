@@ -227,7 +227,7 @@ namespace Zalratix.Net
                 float distance = Vector3.Distance(MuzzlePosition, candidate);
 
                 if (distance > bestDistance) continue;
-                if (!ServerHasLineOfSight(candidate, distance)) continue;
+                if (!ServerHasLineOfSight(candidate, distance, connection.identity.transform)) continue;
 
                 bestDistance = distance;
                 position = candidate;
@@ -237,7 +237,7 @@ namespace Zalratix.Net
             return best;
         }
 
-        private bool ServerHasLineOfSight(Vector3 target, float distance)
+        private bool ServerHasLineOfSight(Vector3 target, float distance, Transform targetBody)
         {
             // A target practically at the muzzle counts as visible, and the division below never
             // uses a zero distance.
@@ -250,8 +250,8 @@ namespace Zalratix.Net
                 return true;
             }
 
-            // Hitting our own geometry does not block the shot.
-            return hit.transform.IsChildOf(transform);
+            // Hitting our own geometry or the target's own body does not block the shot.
+            return hit.transform.IsChildOf(transform) || hit.transform.IsChildOf(targetBody);
         }
 
         // ------------------------------------------------------------------

@@ -43,6 +43,8 @@ namespace Zalratix.Tests
             // A spike floor under the spawn, a theft-waking one by the cache and a turret north of it.
             InstallBase(owner ? PlayerIdentity.Id : "rival", new[] { ("spike_floor", 15, 31, 0), ("spike_floor_late", 12, 39, 0), ("bolt_turret", 24, 46, 0) });
             SpikeFloorTrap late = All<SpikeFloorTrap>().Single(t => t.transform.position.z > 40f);
+            // The raider's collider on the default layer, which the turret's sight also meets.
+            LocalRaider.gameObject.layer = 0;
             Frames(30);
             Assert.NotEqual(Traps.TrapPhase.Idle, All<SpikeFloorTrap>().Single(t => t != late).Network_phase);
             Frames(30);

@@ -29,6 +29,14 @@ namespace Zalratix.Net
         private static readonly Dictionary<int, (string PlayerId, string DisplayName)> Identities =
             new Dictionary<int, (string PlayerId, string DisplayName)>();
 
+        /// <summary>Seconds a refused connection is kept, so the verdict with its reason is flushed to
+        /// the client before the connection drops.</summary>
+        private const float RefusalDelay = 1f;
+
+        /// <summary>Refused connections, with the time each is to be dropped.</summary>
+        private readonly Dictionary<NetworkConnectionToClient, float> _refused =
+            new Dictionary<NetworkConnectionToClient, float>();
+
         /// <summary>Why the local client was refused, or null if it is not refused.</summary>
         public static string LastRejectionReason { get; private set; }
 
@@ -62,6 +70,17 @@ namespace Zalratix.Net
         public override void OnStopServer()
         {
             NetworkServer.UnregisterHandler<HelloMessage>();
+            _refused.Clear();
+        }
+
+        private void Update()
+        {
+            foreach (NetworkConnectionToClient conn in new List<NetworkConnectionToClient>(_refused.Keys))
+            {
+                if (Time.unscaledTime < _refused[conn]) continue;
+                _refused.Remove(conn);
+                ServerReject(conn);
+            }
         }
 
         public override void OnServerAuthenticate(NetworkConnectionToClient conn)
@@ -108,7 +127,7 @@ namespace Zalratix.Net
                 Reason = reason,
             });
             conn.isAuthenticated = false;
-            ServerReject(conn);
+            _refused[conn] = Time.unscaledTime + RefusalDelay;
         }
 
         public override void OnStartClient()

@@ -107,10 +107,10 @@ namespace Zalratix.Net
         }
 
         /// <summary>Pressing the raid key opens a dropped pile in reach or starts breaking into a chest;
-        /// letting go stops breaking in.</summary>
+        /// letting go stops breaking in, with the pack open too.</summary>
         private void ReadRaidInput(Keyboard keyboard, Transform player)
         {
-            if (LootWindowHud.IsOpen || InventoryHud.IsOpen)
+            if (LootWindowHud.IsOpen || (InventoryHud.IsOpen && !keyboard[RaidKey].wasReleasedThisFrame))
             {
                 return;
             }

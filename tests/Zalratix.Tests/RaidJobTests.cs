@@ -68,6 +68,12 @@ namespace Zalratix.Tests
                 Play("press s 100", "wait 100");
                 Assert.Contains("another raider's chest   ·   hold E to break in", Hud);
 
+                // Letting go of E with the pack open stops breaking in all the same.
+                Play("down e", "wait 20", "press i", "wait 2", "up e", "wait 60");
+                Assert.Contains("You stopped breaking in.", Hud);
+                Assert.DoesNotContain("TAKE ONLY", Hud);
+                Play("press i", "wait 2");
+
                 Play("down e", "wait 20");
                 Assert.Contains("Breaking into another raider's chest — hold still.", Hud);
                 Assert.Contains("Breaking in… ", Hud);

@@ -71,13 +71,15 @@ namespace Zalratix.Net
             ApplyVisual();
         }
 
-        private void OnEnable()
+        // Subscribed from Start to OnDestroy, not while enabled: a floor that is its own slab goes
+        // inactive when it collapses and must still count down to its reset.
+        private void Start()
         {
             _ticker = NetworkTicker.Instance;
             _ticker.Ticked += HandleTick;
         }
 
-        private void OnDisable()
+        private void OnDestroy()
         {
             if (_ticker != null)
             {
@@ -196,7 +198,7 @@ namespace Zalratix.Net
                 if (_slab.activeSelf != slabVisible)
                 {
                     // When no slab is assigned, the whole object is the slab. Deactivating it
-                    // disables this component, which also unsubscribes it from the tick.
+                    // disables this component, but it stays subscribed to the tick.
                     _slab.SetActive(slabVisible);
                 }
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using Xunit;
 using Zalratix.Net;
@@ -105,6 +106,25 @@ namespace Zalratix.Tests
             }
 
             Assert.True(highest > 47f);
+        }
+
+        [Fact]
+        public void AFalseFloorThatIsItsOwnSlabDropsAndComesBackAfterItsReset()
+        {
+            Start();
+            Frames(120);
+            // No slab set, so the whole object falls away: one under the raider's feet.
+            var body = new GameObject("False floor");
+            body.transform.position = LocalRaider.transform.position;
+            FalseFloor floor = body.AddComponent<FalseFloor>();
+            NetworkServer.Spawn(body);
+            Frames(60);
+            Assert.True(floor.IsCollapsed);
+            Assert.False(body.activeSelf);
+
+            Play("press d 60", "wait 240");
+            Assert.False(floor.IsCollapsed);
+            Assert.True(body.activeSelf);
         }
     }
 }

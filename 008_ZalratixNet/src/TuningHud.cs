@@ -116,6 +116,8 @@ namespace Zalratix.Net
                 GUI.Label(new Rect(panelRect.x + Padding, lineY, 210.0f, RowHeight),
                     (dial.AppliesLive ? "✓ " : "○ ") + dial.Label, _lineStyle);
 
+                // Read before the slider, which uses the mouse-up that ends its own drag.
+                bool released = Event.current.type == EventType.MouseUp;
                 float moved = GUI.HorizontalSlider(
                     new Rect(panelRect.x + Padding + 214.0f, lineY + 6.0f, 130.0f, RowHeight),
                     dragged, dial.Minimum, dial.Maximum);
@@ -131,7 +133,7 @@ namespace Zalratix.Net
                 }
 
                 // Sent once, when the mouse comes up, rather than on every pixel of travel.
-                if (Event.current.type == EventType.MouseUp && _dragging.ContainsKey(dial.Key))
+                if (released && _dragging.ContainsKey(dial.Key))
                 {
                     // The value is removed after sending, so later frames show the server's value
                     // again.

@@ -79,7 +79,8 @@ namespace Zalratix.Net
                 }
             }
 
-            return false;
+            // Purging every observer leaves a world nobody is watching, which counts as observed.
+            return Observers.Count == 0;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using Xunit;
 using Zalratix.Net;
@@ -43,6 +44,8 @@ namespace Zalratix.Tests
             // A spike floor under the spawn, a theft-waking one by the cache and a turret north of it.
             InstallBase(owner ? PlayerIdentity.Id : "rival", new[] { ("spike_floor", 15, 31, 0), ("spike_floor_late", 12, 39, 0), ("bolt_turret", 24, 46, 0) });
             SpikeFloorTrap late = All<SpikeFloorTrap>().Single(t => t.transform.position.z > 40f);
+            // The raider's collider on the default layer, which the turret's sight also meets.
+            LocalRaider.gameObject.layer = 0;
             Frames(30);
             Assert.NotEqual(Traps.TrapPhase.Idle, All<SpikeFloorTrap>().Single(t => t != late).Network_phase);
             Frames(30);
@@ -57,6 +60,25 @@ namespace Zalratix.Tests
             Play("up e", "wait 120");
             Assert.Equal(owner, Health == struck);
             Assert.False(late.Network_armed);
+
+            // Set to arm at once, it wakes as on theft: flashing first.
+            late.SetArmMode(Traps.TrapArmMode.Always);
+            Assert.True(late.Network_armingFlash > 0f);
+        }
+
+        [Fact]
+        public void ATurretSetToArmWithARaiderInSightFlashesBeforeItsFirstShot()
+        {
+            Start();
+            Frames(120);
+            // A turret 6 m west of the spawn, asleep until extraction, then set to arm at once.
+            InstallBase("rival", new[] { ("bolt_turret", 10, 32, 0) });
+            Frames(30);
+            Piece<BoltshotTurret>().SetArmMode(Traps.TrapArmMode.Always);
+            Frames(60);
+            Assert.Equal(100f, Health);   // the arming flash, then the telegraph
+            Frames(60);
+            Assert.True(Health < 100f);
         }
 
         [Fact]
@@ -84,6 +106,25 @@ namespace Zalratix.Tests
             }
 
             Assert.True(highest > 47f);
+        }
+
+        [Fact]
+        public void AFalseFloorThatIsItsOwnSlabDropsAndComesBackAfterItsReset()
+        {
+            Start();
+            Frames(120);
+            // No slab set, so the whole object falls away: one under the raider's feet.
+            var body = new GameObject("False floor");
+            body.transform.position = LocalRaider.transform.position;
+            FalseFloor floor = body.AddComponent<FalseFloor>();
+            NetworkServer.Spawn(body);
+            Frames(60);
+            Assert.True(floor.IsCollapsed);
+            Assert.False(body.activeSelf);
+
+            Play("press d 60", "wait 240");
+            Assert.False(floor.IsCollapsed);
+            Assert.True(body.activeSelf);
         }
     }
 }

@@ -59,6 +59,7 @@ namespace Zalratix.Net
 
         private RaiderInput _lastServerInput;
         private uint _lastAppliedTick;
+        private uint _lastReconciledTick;
 
         // Remote bodies follow the last server position, smoothed by
         // Time.deltaTime (see Update). Tick-rate smoothing alone cannot hide the
@@ -700,12 +701,17 @@ namespace Zalratix.Net
             // is the one recorded for that same tick. Ticks are unique per step, so the first
             // match is the only match.
             int index = _history.FindIndex(step => step.Input.Tick == tick);
+            // The server sends the tick it last applied again after a tick with no input from us
+            // (an idle frame), a teleport or a respawn. That step was confirmed and dropped, so the
+            // server's state is taken and the unconfirmed steps after it are replayed below.
+            bool repeated = index < 0 && tick == _lastReconciledTick;
+            _lastReconciledTick = tick;
 
             // Also hit when the history was cleared while dead, or when the server's tick is older
             // than anything still kept after trimming.
-            if (index < 0)
+            if (index < 0 && !repeated)
             {
-                // No matching prediction (e.g. just spawned): adopt outright.
+                // No matching prediction: adopt outright.
                 _body.SetState(position, velocity, grounded);
                 _body.SetAbilities(abilities);
                 SnapRender();
@@ -713,7 +719,7 @@ namespace Zalratix.Net
                 return;
             }
 
-            float error = Vector3.Distance(_history[index].Position, position);
+            float error = repeated ? 0f : Vector3.Distance(_history[index].Position, position);
 
             // Drop the confirmed step and everything older; what remains are predictions the
             // server has not applied yet, and they are replayed below in order.
@@ -722,7 +728,7 @@ namespace Zalratix.Net
 
             // Abilities are adopted even when the position is within tolerance, so durations
             // granted or cleared by the server never drift on the client.
-            if (error <= _network.ReconcileTolerance)
+            if (!repeated && error <= _network.ReconcileTolerance)
             {
                 return;
             }

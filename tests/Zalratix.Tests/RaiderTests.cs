@@ -1,6 +1,8 @@
+using System.IO;
 using UnityEngine;
 using Xunit;
 using Zalratix.Config;
+using Zalratix.Net;
 using Zalratix.RaiderController;
 
 namespace Zalratix.Tests
@@ -32,6 +34,32 @@ namespace Zalratix.Tests
             Play("wait 60");
             Assert.True(LocalRaider.Body.Grounded);
             Assert.InRange(raider.position.y, ground - 0.1f, ground + 0.1f);
+        }
+
+        [Fact]
+        public void AClientOfADedicatedServerWalksOnWithoutBeingPulledBack()
+        {
+            using var server = new SecondProcess(Path.Combine(Folder, "server"), "-mode=server", "-batchmode", "-port=" + SecondProcess.FreePort(),
+                "-netprofile=name=far,up_lat_ms=100,down_lat_ms=100");
+            Assert.True(SecondProcess.RunUntil(() => { }, () => server.Shown.Contains("HUD:")));
+            Host.Scene.Build(NetworkMode.Client, SecondProcess.PortOf(server.Shown));
+            Assert.True(SecondProcess.RunUntil(() => Frames(1), () => LocalRaider != null));
+            Play("wait 30");
+
+            // A server 100 ms away each way, whose clock runs ahead of these frames: some of its
+            // ticks find no input from this client and run an idle frame. Walking south, the body
+            // goes back no more than that frame's slowing, never by the steps not yet confirmed.
+            Transform raider = LocalRaider.transform;
+            float start = raider.position.z, furthest = start, worstBack = 0f;
+            Terminal.Run("down s");
+            Assert.True(SecondProcess.RunUntil(() =>
+            {
+                Frames(1);
+                furthest = Mathf.Min(furthest, raider.position.z);
+                worstBack = Mathf.Max(worstBack, raider.position.z - furthest);
+            }, () => raider.position.z < start - 6f));
+            Terminal.Run("up s");
+            Assert.True(worstBack < 0.15f, $"pulled back {worstBack} m");
         }
 
         private static float Horizontal(Vector3 moved) => new Vector2(moved.x, moved.z).magnitude;

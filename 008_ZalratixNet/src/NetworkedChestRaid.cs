@@ -130,6 +130,9 @@ namespace Zalratix.Net
 
             if (!_channel.TryBegin(sender.connectionId)) return;
 
+            // An offer left open from an earlier break-in is closed, so nothing is taken before
+            // this one completes.
+            _offer.Clear();
             _raider = sender;
             _breaking = true;
             _progress = 0f;

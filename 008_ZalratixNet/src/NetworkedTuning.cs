@@ -52,6 +52,10 @@ namespace Zalratix.Net
             // Removed again in OnStopClient, so restarting the client does not apply each change
             // twice.
             _values.OnChange += HandleValueChanged;
+
+            // The contents that came with the spawn raised no change: apply them now.
+            foreach (KeyValuePair<string, float> pair in _values)
+                HandleValueChanged(SyncIDictionary<string, float>.Operation.OP_ADD, pair.Key, pair.Value);
         }
 
         public override void OnStopClient()

@@ -41,11 +41,14 @@ namespace Zalratix.Tests
             File.WriteAllText(Path.Combine(host, PlayerIdentity.FileName), "{\"Id\": \"" + id + "\", \"DisplayName\": \"Ann\"}");
             using var admin = new SecondProcess(host, "-mode=host", "-port=" + SecondProcess.FreePort(), "-admin=" + id);
             Assert.True(SecondProcess.RunUntil(() => { }, () => admin.Shown.Contains("HP 100 / 100")));
+            admin.Type("press f2");
+            Assert.True(SecondProcess.RunUntil(() => { }, () => admin.Shown.Contains("TUNING — admin only")));
+            admin.Type("click 307 414");    // the middle of the ranged damage slider, before the player joins
+            Assert.True(SecondProcess.RunUntil(() => { }, () => admin.Shown.Contains("Ranged damage = 100.5 — applies now.")));
+
             Host.Scene.Build(NetworkMode.Client, SecondProcess.PortOf(admin.Shown));
             Assert.True(SecondProcess.RunUntil(() => Frames(1), () => LocalRaider != null));
-
-            admin.Type("press f2");
-            Assert.True(SecondProcess.RunUntil(() => Frames(1), () => admin.Shown.Contains("TUNING — admin only")));
+            Assert.Equal(100.5f, GameConfigProvider.Current.Combat.RangedDamage);
             admin.Type("click 307 390");    // the middle of the melee damage slider
 
             Assert.True(SecondProcess.RunUntil(() => Frames(1), () => GameConfigProvider.Current.Combat.MeleeDamage == 100.5f));

@@ -115,8 +115,9 @@ namespace Zalratix.Net
                 return;
             }
 
-            // M5-T49: skip the sense/attack/move/sync work for an enemy no player can see.
-            if (!ProximityGate.IsObserved(transform.position, 64f))
+            // M5-T49: skip the sense/attack/move/sync work for an enemy no player can see. A dead
+            // one still counts down to its respawn.
+            if (_brain.State != EnemyState.Dead && !ProximityGate.IsObserved(transform.position, 64f))
             {
                 return;
             }

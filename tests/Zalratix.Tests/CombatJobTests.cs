@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 using Zalratix.Combat;
+using Zalratix.Config;
 using Zalratix.Items;
 using Zalratix.Net;
 
@@ -76,6 +77,17 @@ namespace Zalratix.Tests
             Assert.True(Vector3.Distance(Enemies[1].transform.position, raider.transform.position) < 2.5f);
             Assert.Equal(posts[0], Enemies[0].transform.position);
             Assert.Contains("HP 90 / 100", Hud);
+
+            // Killed with nobody within 64 m (the raider hangs in the air over the plot's far corner),
+            // it is back at its post after the respawn delay.
+            NetworkedHealth enemy = Enemies[0].GetComponent<NetworkedHealth>();
+            enemy.ApplyDamage(new DamageInfo(500f, DamageSource.Melee));
+            raider.ServerGrantAbility(RaiderAbilityGrant.Timed(RaiderAbilityKind.Phased, 30f));
+            raider.ServerTeleport(new Vector3(60f, 70f, 5f));
+            Play($"wait {GameConfigProvider.Current.Combat.EnemyRespawnDelay * 60f + 30f}");
+            Assert.True(Vector3.Distance(raider.transform.position, posts[0]) > 64f);
+            Assert.True(enemy.IsAlive);
+            Assert.Equal(new Vector2(posts[0].x, posts[0].z), new Vector2(enemy.transform.position.x, enemy.transform.position.z));
         }
     }
 }

@@ -284,10 +284,11 @@ namespace Zalratix.Net
                     continue;
                 }
 
-                if (line.Length > MaxChunkCharacters)
+                if (line.Length >= MaxChunkCharacters)
                 {
-                    // One absurd line must not displace the rest of the buffer.
-                    line = line.Substring(0, MaxChunkCharacters);
+                    // One absurd line must not displace the rest of the buffer. It is cut one short
+                    // of the limit, so with its newline it still fits a chunk.
+                    line = line.Substring(0, MaxChunkCharacters - 1);
                 }
 
                 // The + 1 counts the newline appended after each line. With 3400 characters held,

@@ -134,6 +134,7 @@ namespace Zalratix.Tests
             Start();
             Frames(30);
             var lines = Enumerable.Range(0, 3500).Select(i => $"line {i:D4} saved to /home/ann/z/save.json ".PadRight(100, '.')).ToList();
+            lines.Add("stack " + new string('.', NetworkedDiagnostics.MaxChunkCharacters));
             for (int i = 0; i <= NetworkedDiagnostics.MaxUploadsPerConnection; i++)
             {
                 NetworkedDiagnostics.Instance.UploadBuffer("flagged", lines);
@@ -146,6 +147,7 @@ namespace Zalratix.Tests
             Assert.DoesNotContain("/home/ann", uploaded);
             Assert.Contains("<<PLAYER-TEXT>>line 3499 saved to <path>/z/save.json ...", uploaded);
             Assert.DoesNotContain("line 0000", uploaded);
+            Assert.Contains("<<PLAYER-TEXT>>stack ....", uploaded);
             Assert.Equal(NetworkedDiagnostics.MaxUploadsPerConnection, ServerLog().Count(l => l.Contains("ev=client.log.received") && l.Contains("chunks=96")));
         }
 

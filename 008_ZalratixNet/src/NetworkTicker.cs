@@ -157,16 +157,8 @@ namespace Zalratix.Net
                 Ticked?.Invoke();
             }
 
-            // If a hitch left us far behind, clamp the accumulator so the next frame does
-            // not immediately burst-fire the full backlog.
-            if (_accumulator > TickDelta * MaxCatchUpTicks)
-            {
-                // After five catch-up ticks the remaining backlog is dropped instead of carried
-                // over. With TickDelta 1/30 s, a 0.5 s hitch fires five ticks (about 0.167 s),
-                // leaves about 0.333 s, exceeds the 0.167 s limit and resets to zero, so about ten
-                // ticks are never simulated.
-                _accumulator = 0f;
-            }
+            // A hitch's backlog beyond the cap stays in the accumulator, and the next frames fire
+            // up to MaxCatchUpTicks each until it is made up, so no tick is lost.
         }
     }
 }

@@ -27,6 +27,13 @@ namespace Zalratix.Tests
             float ran = Horizontal(raider.position - before);
             Assert.InRange(ran, movement.RunSpeed * 0.7f, movement.RunSpeed * 1.1f);
 
+            // A frame that stalls a third of a second (the most one frame counts) is simulated
+            // in full over the frames after it: 10 ticks, and 15 for the half second that follows.
+            uint tick = NetworkTicker.Instance.Tick;
+            PlayerLoop.Frame(1f / 3f);
+            Frames(30);
+            Assert.InRange(NetworkTicker.Instance.Tick - tick, 24u, 26u);
+
             float ground = raider.position.y;
             Play("press space", "wait 10");
             Assert.False(LocalRaider.Body.Grounded);

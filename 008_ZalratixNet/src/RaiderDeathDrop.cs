@@ -58,7 +58,6 @@ namespace Zalratix.Net
             var contents = _inventory.ServerEmptyPack();
             // An empty pack leaves nothing behind and the player is not told anything.
             if (contents.Count == 0) { return; }
-            SessionDebrief.Count("piles dropped", 1);
 
             // By this point the pack is already cleared, so returning here loses its contents;
             // hence an error rather than a warning.
@@ -67,6 +66,7 @@ namespace Zalratix.Net
                 Debug.LogError("[Zalratix] RaiderDeathDrop has no pile prefab, so a death silently destroyed a pack. Run Zalratix ▸ M4 ▸ Build Open-World Scene.");
                 return;
             }
+            SessionDebrief.Count("piles dropped", 1);
 
             // Raised half a metre so the pile spawns above the body's position rather than at its
             // feet.

@@ -130,9 +130,9 @@ namespace Zalratix.Net
 
             if (!_channel.TryBegin(sender.connectionId)) return;
 
-            // An offer left open from an earlier break-in is closed, so nothing is taken before
-            // this one completes.
-            _offer.Clear();
+            // An offer left open by another raider's break-in is closed, so this raider takes
+            // nothing before their own completes.
+            if (_raider != sender) _offer.Clear();
             _raider = sender;
             _breaking = true;
             _progress = 0f;

@@ -81,14 +81,6 @@ namespace Zalratix.Tests
                 Assert.True(ChestStore.LoadInto(claim.Id, saved, out _));
                 Assert.Equal("torch", saved.Items.Single().DefinitionId);
                 Assert.Empty(errors);   // the window, reading on over the offer that replaced it
-
-                // Asked again with the offer still open, as a bot asks: the torch waits for a new break-in.
-                var raid = Object.FindFirstObjectByType<NetworkedChestRaid>();
-                raid.CmdBeginRaid();
-                raid.CmdTake(0);
-                Play("wait 2");
-                Assert.True(raid.IsBeingRaided);
-                Assert.DoesNotContain(inventory.Pack.Items, i => i.DefinitionId == "torch");
             }
             finally
             {

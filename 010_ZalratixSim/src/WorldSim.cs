@@ -306,9 +306,12 @@ namespace Zalratix.Sim
                                 continue;
                             }
 
-                            // Removed without checking the SetVoxel result, so a refused edit
-                            // still reports the node as mined.
-                            World.SetVoxel(x, y, z, VoxelType.Empty);
+                            // A node whose removal the world refuses is not mined; the search
+                            // goes on to the next one.
+                            if (!World.SetVoxel(x, y, z, VoxelType.Empty))
+                            {
+                                continue;
+                            }
                             mined = new Vector3Int(x, y, z);
                             return type;
                         }

@@ -50,7 +50,11 @@ namespace Zalratix.Cache
             }
 
             // Reached only when the cap is hit, so the list is non-empty unless the cap is zero,
-            // where index 0 throws on an empty list.
+            // where no success can ever leave the window to free a raid.
+            if (_successTimes.Count == 0)
+            {
+                return double.PositiveInfinity;
+            }
             var oldest = _successTimes[0];
             // The oldest success leaves the window first; times are appended in call order.
             return Mathf.Max(0f, (float)(oldest + _windowSeconds - now));

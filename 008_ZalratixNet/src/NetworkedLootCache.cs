@@ -147,8 +147,10 @@ namespace Zalratix.Net
             {
                 double seconds = _ledger.SecondsUntilNextRaid(_ticker.SimTime);
                 // Rounds up so a wait of 61 seconds reads "2 min" and any wait under a minute
-                // still reads "1 min" instead of "0 min".
-                TargetRefused(sender, $"Raid cap reached. Try again in {Mathf.CeilToInt((float)seconds / 60f)} min.");
+                // still reads "1 min" instead of "0 min". A cap of zero has no wait to tell.
+                TargetRefused(sender, double.IsPositiveInfinity(seconds)
+                    ? "Raid cap reached."
+                    : $"Raid cap reached. Try again in {Mathf.CeilToInt((float)seconds / 60f)} min.");
                 return;
             }
 

@@ -101,6 +101,10 @@ namespace Zalratix.Tests
             Assert.True(ledger.CanRaid(60));                  // the first raid leaves the window exactly at its edge
             Assert.Equal(1, ledger.RemainingInWindow(60));
             Assert.Equal(0d, ledger.SecondsUntilNextRaid(100));
+
+            var closed = new RaidLedger(capPerWindow: 0, windowMinutes: 1f);
+            Assert.False(closed.CanRaid(0));
+            Assert.Equal(double.PositiveInfinity, closed.SecondsUntilNextRaid(0));   // no raid ever frees up
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Zalratix.Diagnostics
 {
@@ -17,7 +18,7 @@ namespace Zalratix.Diagnostics
         {
             if (!Enabled) return string.Empty;
             // UTC always, so that logs from different machines are comparable.
-            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
     }
 }

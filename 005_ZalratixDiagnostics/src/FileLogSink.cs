@@ -57,7 +57,11 @@ namespace Zalratix.Diagnostics
                     if (stamp.Length > 0) _writer.Write(stamp + " ");
                     _writer.WriteLine(line);
                 }
-                catch (Exception) { _writer = null; }
+                catch (Exception)
+                {
+                    try { _writer.Dispose(); } catch (Exception) { /* nothing to do */ }
+                    _writer = null;
+                }
             }
         }
 

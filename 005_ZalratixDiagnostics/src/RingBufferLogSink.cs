@@ -66,7 +66,11 @@ namespace Zalratix.Diagnostics
                     // rather than splitting a line.
                     if (_currentBytes >= _segmentBytes) Rotate();
                 }
-                catch (Exception) { _writer = null; }
+                catch (Exception)
+                {
+                    try { _writer?.Dispose(); } catch (Exception) { /* nothing to do */ }
+                    _writer = null;
+                }
             }
         }
 

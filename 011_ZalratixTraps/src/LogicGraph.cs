@@ -394,9 +394,13 @@ namespace Zalratix.Traps
                 return;
             }
             if (onlyRising < 0) return;
-            // Ports are expected in index order 0,1,2…, so progress doubles as the next expected
-            // port.
-            int port = onlyRising;
+            // Wired ports are expected in index order, so progress doubles as the place of the
+            // next expected port among the wired ones; unwired gap ports are skipped.
+            int port = 0;
+            for (int i = 0; i < onlyRising; i++)
+            {
+                if (node.PortConnected[i]) port++;
+            }
             if (port == node.SequenceProgress)
             {
                 node.SequenceProgress++;
@@ -406,8 +410,8 @@ namespace Zalratix.Traps
             }
             else
             {
-                // Off-order input: a port 0 edge restarts the sequence with a
-                // fresh window, any other port resets it.
+                // Off-order input: an edge on the first wired port restarts the
+                // sequence with a fresh window, any other port resets it.
                 node.SequenceProgress = port == 0 ? 1 : 0;
                 // Example: progress 2, port 0 rises, then progress becomes 1 with a new window;
                 // port 3 would give 0 and no window.

@@ -174,7 +174,7 @@ namespace Zalratix.Net
             Log.Write(string.IsNullOrEmpty(path) ? LogLevel.Error : LogLevel.Info,
                       "persist",
                       string.IsNullOrEmpty(path) ? "world.save_failed" : "world.saved",
-                      LogField.Number("loaded_changes", _world.World.Diff.Count),
+                      LogField.Number("loaded_changes", _world.World?.Diff.Count ?? 0),
                       LogField.Number("resident_chunks", _world.ResidentChunks));
             if (_logAutosaves && !string.IsNullOrEmpty(path))
             {

@@ -33,9 +33,10 @@ namespace Zalratix.Net
         /// the client before the connection drops.</summary>
         private const float RefusalDelay = 1f;
 
-        /// <summary>Refused connections, with the time each is to be dropped.</summary>
-        private readonly Dictionary<NetworkConnectionToClient, float> _refused =
-            new Dictionary<NetworkConnectionToClient, float>();
+        /// <summary>Refused connections, with the time each is to be dropped; all wait alike, so the
+        /// first in is the first due.</summary>
+        private readonly Queue<(NetworkConnectionToClient Conn, float At)> _refused =
+            new Queue<(NetworkConnectionToClient Conn, float At)>();
 
         /// <summary>Why the local client was refused, or null if it is not refused.</summary>
         public static string LastRejectionReason { get; private set; }
@@ -75,11 +76,9 @@ namespace Zalratix.Net
 
         private void Update()
         {
-            foreach (NetworkConnectionToClient conn in new List<NetworkConnectionToClient>(_refused.Keys))
+            while (_refused.Count > 0 && Time.unscaledTime >= _refused.Peek().At)
             {
-                if (Time.unscaledTime < _refused[conn]) continue;
-                _refused.Remove(conn);
-                ServerReject(conn);
+                ServerReject(_refused.Dequeue().Conn);
             }
         }
 
@@ -127,7 +126,7 @@ namespace Zalratix.Net
                 Reason = reason,
             });
             conn.isAuthenticated = false;
-            _refused[conn] = Time.unscaledTime + RefusalDelay;
+            _refused.Enqueue((conn, Time.unscaledTime + RefusalDelay));
         }
 
         public override void OnStartClient()
